@@ -130,9 +130,9 @@ public static class Cli
             // black/color split.
             o.WriteLine($"  {p.Name} [{p.Address}] {p.Status}; {p.Model}; pages {p.Meter.Total?.ToString() ?? "-"} (" +
                         (p.Meter.TotalOnly ? "total only, black/color not available" : $"black {p.Meter.Black?.ToString() ?? "-"}, color {p.Meter.Color?.ToString() ?? "-"}") + ")");
-            // Only ink and toner kinds (Black, Color, ThreeColor) are listed. Other supplies are
+            // Only ink and toner kinds are listed. Other supplies are
             // left out.
-            foreach (var supply in p.Supplies.Where(x => x.Kind is SupplyKind.Black or SupplyKind.Color or SupplyKind.ThreeColor))
+            foreach (var supply in p.Supplies.Where(x => x.Kind is SupplyKind.Toner or SupplyKind.Ink))
                 o.WriteLine($"      {supply.Description}: {(supply.Percent is { } percent ? percent + "%" : "unknown")}");
             foreach (string alert in p.OpenAlerts)
                 o.WriteLine("      ALERT: " + alert);

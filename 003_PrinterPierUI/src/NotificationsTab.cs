@@ -1,9 +1,9 @@
 using System.Windows.Forms;
 using PrinterPier.Core.Alerts;
 using PrinterPier.Core.Control;
-using SGU.Tools.WinFormsKit;
-using SolGrpUnltd.NotificationCentral.Client;
-using SolGrpUnltd.NotificationCentral.Local;
+using SOLMEVIO.Tools.WinFormsKit;
+using TelteFen.NotificationCentral.Client;
+using TelteFen.NotificationCentral.Local;
 
 namespace PrinterPier.UI;
 
@@ -325,7 +325,7 @@ internal sealed class NotificationsTab : TabBase
             var row = new ListViewItem(Ui.LocalSeconds(delivery.AttemptUtc)) { UseItemStyleForSubItems = false };
             Ui.Sub(row, destination.Name);
             Ui.Sub(row, NotifRules.ResultWords(delivery),
-                delivery.Outcome == "Sent" ? PillKind.Green : PillKind.Red);
+                delivery.Outcome == "Sent" ? PillKind.Ok : PillKind.Bad);
             Ui.Sub(row, delivery.IsTest ? "Test message" : delivery.ItemCount == 1 ? "1 alert" : $"{delivery.ItemCount} alerts grouped");
             Ui.Sub(row, delivery.Error ?? "");
             _deliveries.Items.Add(row);

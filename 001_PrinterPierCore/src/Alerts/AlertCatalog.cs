@@ -43,13 +43,13 @@ public static class AlertCatalog
     /// <param name="model">What the printer reports as itself, for the fact list.</param>
     /// <param name="location">Where the installer said the printer is, for the fact list.</param>
     /// <returns>The event to deliver to NotificationCentral.</returns>
-    public static SolGrpUnltd.NotificationCentral.Client.EventRequest ToEvent(
+    public static TelteFen.NotificationCentral.Client.EventRequest ToEvent(
         AlertChange change, string printerName, string printerAddress, Guid printerId,
         string model, string location)
     {
         // Printer and Address are always present and always come first. Model and Location are
         // added only when they have visible text, so a rule never sees them with a blank value.
-        List<SolGrpUnltd.NotificationCentral.FactLine> facts =
+        List<TelteFen.NotificationCentral.FactLine> facts =
         [
             new("Printer", printerName),
             new("Address", printerAddress),
@@ -62,7 +62,7 @@ public static class AlertCatalog
         // ends in "-jam-a-" and then the seconds. Two changes in the same direction for one
         // condition within one second would share a key. The correlation key leaves out both the
         // flag and the time, so every event about one condition of one printer shares it.
-        return new SolGrpUnltd.NotificationCentral.Client.EventRequest(
+        return new TelteFen.NotificationCentral.Client.EventRequest(
             OrgSlug: "local",
             EventId: EventId(change.Kind),
             EventTitle: change.Title,
@@ -84,7 +84,7 @@ public static class AlertCatalog
     /// </summary>
     /// <param name="e">The catalog entry to send as a sample.</param>
     /// <returns>The sample event.</returns>
-    public static SolGrpUnltd.NotificationCentral.Client.EventRequest ToEvent(AlertEventInfo e)
+    public static TelteFen.NotificationCentral.Client.EventRequest ToEvent(AlertEventInfo e)
         => new(
             OrgSlug: "local",
             EventId: e.Id,

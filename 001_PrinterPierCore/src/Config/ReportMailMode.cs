@@ -8,5 +8,5 @@ public enum ReportMailMode
     /// </summary>
     Off = 0,
     OwnSmtp = 1,
-    Sgu = 2,
+    Solmevio = 2,
 }

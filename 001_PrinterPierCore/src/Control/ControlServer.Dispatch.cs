@@ -55,7 +55,7 @@ public sealed partial class ControlServer
             {
                 Ok = true,
                 // A command without a result sends no data.
-                Data = response is null ? default : JsonSerializer.SerializeToElement(response, response.GetType(), ControlJson.Options),
+                Data = response is null ? null : JsonSerializer.SerializeToElement(response, response.GetType(), ControlJson.Options),
             };
         }
         catch (ControlException ex)

@@ -90,6 +90,9 @@ public sealed partial class ControlServer
     /// </summary>
     private NamedPipeServerStream CreatePipe()
     {
+        // Where there are no ACLs (Linux, macOS) the same pipe is made without one.
+        if (!System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
+            return new NamedPipeServerStream(_pipeName, PipeDirection.InOut, 8, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         var security = new PipeSecurity();
         security.AddAccessRule(new PipeAccessRule(
             new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
@@ -240,6 +243,9 @@ public sealed partial class ControlServer
         }
         try
         {
+            // Where there is no Windows identity the pipe names its peer; root is the administrator.
+            if (!System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
+                return pipe.GetImpersonationUserName() == "root";
             var result = false;
             // Inside RunAsClient, WindowsIdentity.GetCurrent returns the client's token, not the
             // service's.

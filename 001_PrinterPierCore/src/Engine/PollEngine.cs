@@ -671,7 +671,7 @@ public sealed partial class PollEngine
           Trays = r?.Trays ?? [],
           // The last good reading is shown while a printer is switched off, so an off night does
           // not blank its totals out of the Status tab.
-          Meter = r is { Reachable: true } ? r.Meter : st?.LastMeter ?? r?.Meter ?? new MeterReading(),
+          Meter = r is { Reachable: true } ? r.Meter : st?.LastMeter ?? r?.Meter ?? new MeterReading(null, null, null, ""),
           OpenAlerts = st?.Open.Select(c => c.Title).ToList() ?? [],
           Status = !p.Enabled ? "Switched off"
             : !watched.Contains(p.Id) ? "Not watched (over your plan)"

@@ -1,5 +1,5 @@
-using SolGrpUnltd.NotificationCentral;
-using SolGrpUnltd.NotificationCentral.Client;
+using TelteFen.NotificationCentral;
+using TelteFen.NotificationCentral.Client;
 
 namespace PrinterPier.Core.ReportMail;
 
@@ -9,10 +9,10 @@ namespace PrinterPier.Core.ReportMail;
 public interface IHostedReportMail
 {
     /// <summary>The recipients registered for this install.</summary>
-    Task<IReadOnlyList<SguRecipient>> ListAsync(CancellationToken ct);
+    Task<IReadOnlyList<SolmevioRecipient>> ListAsync(CancellationToken ct);
 
     /// <summary>Registers a recipient address.</summary>
-    Task<SguRecipient> AddAsync(string address, CancellationToken ct);
+    Task<SolmevioRecipient> AddAsync(string address, CancellationToken ct);
 
     /// <summary>Removes a recipient.</summary>
     Task<bool> RemoveAsync(Guid id, CancellationToken ct);

@@ -31,7 +31,7 @@ public static class SolmevioMailText
         // came with it.
         if (ex.Error == "not_configured")
             return new SolmevioMailException("not_configured",
-                ReportMailText.Failure("not_configured", transient: true));
+                ReportMailText.Failure("not_configured", solmevio: true));
 
         switch (ex.StatusCode)
         {
@@ -40,12 +40,12 @@ public static class SolmevioMailText
             case 401:
             case 403:
                 return new SolmevioMailException("not_allowed",
-                    ReportMailText.Failure("not_allowed", transient: true));
+                    ReportMailText.Failure("not_allowed", solmevio: true));
         }
 
         if (ex.Error is "unauthorized" or "not_allowed")
             return new SolmevioMailException("not_allowed",
-                ReportMailText.Failure("not_allowed", transient: true));
+                ReportMailText.Failure("not_allowed", solmevio: true));
 
         // Each of these words gets a fixed sentence. For invalid_url and too_many_destinations the
         // kind differs from SOLMEVIO's word.
@@ -78,7 +78,7 @@ public static class SolmevioMailText
         // transient.
         if (ex.IsTransient)
             return new SolmevioMailException("service_unavailable",
-                ReportMailText.Failure("service_unavailable", transient: true));
+                ReportMailText.Failure("service_unavailable", solmevio: true));
 
         // Long error words are replaced: a 41-character word shows as "(error)", and one of 40
         // shows as sent.

@@ -38,7 +38,7 @@ public sealed class SolmevioReportMailSender : IHostedReportMail
         var options = new ncc.NotificationCentralClientOptions
         {
             BaseUrl = "https://api.notify.example/notificationcentral",
-            LicenseToken = LicenseTokenReader.Current,
+            LicenseToken = LicenseTokenReader.Current(),
         };
 
         // Only used when the caller passes no HttpClient. The two-minute timeout then applies to

@@ -74,7 +74,7 @@ public static class MeterReportBuilder
             {
                 // Only history lines of this printer count, and the earliest one is used as the
                 // start.
-                HistoryLine? line = history.Where(h => h.PrinterId == p.Id)
+                HistoryLine? line = history.Where(h => h.Id == p.Id)
                                            .OrderBy(h => h.T)
                                            .FirstOrDefault();
                 if (line is not null)

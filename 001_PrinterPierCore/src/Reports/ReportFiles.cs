@@ -1,9 +1,9 @@
 using System.Globalization;
 using ClosedXML.Excel;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Fonts;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Fonts;
 
 namespace PrinterPier.Core.Reports;
 
@@ -72,20 +72,27 @@ public static class ReportFiles
             {
                 return;
             }
-            // Setting this throws when a font resolver is already configured; the resolver that is
-            // there is then kept.
-            try
+            // Windows has Arial, and the library's own resolver finds it there. Elsewhere Arial is
+            // served by the metric-compatible Liberation Sans (Debian: fonts-liberation); a resolver
+            // that someone else already put in place is kept.
+            if (!System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) &&
+                GlobalFontSettings.FontResolver is PdfSharpCore.Utils.FontResolver library)
             {
-                GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+                GlobalFontSettings.FontResolver = new ArialAsLiberationSans(library);
             }
-            catch (InvalidOperationException) when (GlobalFontSettings.FontResolver is not null ||
-                                                    GlobalFontSettings.FallbackFontResolver is not null)
-            {
-            }
-            // The flag is set only when the settings took effect or another resolver is in place.
-            // Any other failure propagates, and the next call tries again.
             _fontsConfigured = true;
         }
+    }
+
+    /// <summary>The library's resolver, with Arial asked for as Liberation Sans.</summary>
+    private sealed class ArialAsLiberationSans(IFontResolver inner) : IFontResolver
+    {
+        public string DefaultFontName => inner.DefaultFontName;
+
+        public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic) =>
+            inner.ResolveTypeface(familyName.Equals("Arial", StringComparison.OrdinalIgnoreCase) ? "Liberation Sans" : familyName, isBold, isItalic);
+
+        public byte[] GetFont(string faceName) => inner.GetFont(faceName);
     }
 
     /// <summary>

@@ -1,9 +1,9 @@
 namespace PrinterPier.Core.ReportMail;
 
 /// <summary>
-/// One recipient of the SGU notification list.
+/// One recipient of the SOLMEVIO notification list.
 /// </summary>
-public sealed record SguRecipient(Guid Id, string Address, string State, string Text)
+public sealed record SolmevioRecipient(Guid Id, string Address, string State, string Text)
 {
     /// <summary>State of a confirmed recipient.</summary>
     public const string Confirmed = "Confirmed";
