@@ -17,14 +17,15 @@ public sealed class ServiceHarness : IAsyncDisposable
     public LocalNotificationService Notifications { get; }
     public string NotificationDir { get; } = Path.Combine(Path.GetTempPath(), "pp-notif-" + Guid.NewGuid().ToString("N"));
 
-    public ServiceHarness(ILicenseGate? gate = null, Func<DateTimeOffset>? clock = null, ISnmpClient? client = null)
+    public ServiceHarness(ILicenseGate? gate = null, Func<DateTimeOffset>? clock = null, ISnmpClient? client = null,
+        TimeSpan? groupWindow = null, Core.ReportMail.IHostedReportMail? hostedMail = null)
     {
         var folders = DataFolders.Default;
         if (Directory.Exists(folders.Root)) Directory.Delete(folders.Root, recursive: true);
         gate ??= new AppLicenseGate();
-        Notifications = new LocalNotificationService(NotificationDir);
+        Notifications = new LocalNotificationService(NotificationDir, groupWindow: groupWindow);
         Engine = new PollEngine(folders, client ?? new SharpSnmpClient(), Notifications, gate, "9.9.9", clock,
-            tick: TimeSpan.FromMilliseconds(200), reportMail: new Core.ReportMail.LocalReportMailSender(Notifications));
+            tick: TimeSpan.FromMilliseconds(200), reportMail: new Core.ReportMail.LocalReportMailSender(Notifications), hostedMail: hostedMail);
         var control = new ControlServer(Engine, Notifications, gate, clientFactory: client is null ? null : () => client);
         _run = Task.WhenAll(Engine.RunAsync(_stop.Token), control.RunAsync(_stop.Token));
         // Ready once the first status file is out.

@@ -124,7 +124,7 @@ public sealed class DispatchTests : IDisposable
     }
 
     /// <summary>An HTTP listener on 127.0.0.1 that keeps each body and its signature header.</summary>
-    private sealed class Hook : IDisposable
+    internal sealed class Hook : IDisposable
     {
         private readonly HttpListener _listener = new();
         public readonly ConcurrentQueue<(string Body, string? Signature)> Received = new();
