@@ -3,6 +3,7 @@ using TelteFen.NotificationCentral;
 using TelteFen.NotificationCentral.Client;
 using PrinterPier.Core.Alerts;
 using PrinterPier.Core.Control;
+using SOLMEVIO.Tools.WinFormsKit;
 
 namespace PrinterPier.UI;
 
@@ -35,6 +36,70 @@ internal sealed class DestinationDialog : DialogBase
     private readonly List<AlertEventInfo> _printerEvents;
 
     public bool Changed { get; private set; }
+
+    /// <summary>An SMTP destination's saved settings come in as smtp, without the password.</summary>
+    public DestinationDialog(UiContext ctx, Method method, DestinationInfo? existing, SmtpSettings? smtp)
+        : base(existing is null ? "Add destination: " + method.Title : "Edit destination: " + existing.Name, new Size(660, 760))
+    {
+        _ctx = ctx;
+        _method = method;
+        _existing = existing;
+        _smtp = smtp;
+        // An empty password box keeps the saved password while the user name stays this one.
+        _knownUser = string.IsNullOrEmpty(smtp?.UserName) ? null : smtp!.UserName;
+        _printerEvents = AlertCatalog.Events.Where(e => e.Id.StartsWith("printer.", StringComparison.Ordinal)).ToList();
+
+        _name = new TextBox { Dock = DockStyle.Fill, Text = existing?.Name ?? method.DefaultName };
+        _target = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true };
+        _show = new CheckBox { Text = "Sho&w", AutoSize = true, Margin = new Padding(6, 3, 0, 0) };
+        _host = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "smtp.example.com" };
+        _port = new NumericUpDown { Minimum = 1, Maximum = 65535, Value = 587, Width = 90 };
+        _security = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 320 };
+        _user = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "leave empty when the server needs no login" };
+        _password = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true };
+        _from = new TextBox { Dock = DockStyle.Fill, PlaceholderText = "printers@example.com" };
+        _to = new TextBox { Dock = DockStyle.Fill, Multiline = true, ScrollBars = ScrollBars.Vertical, Height = 54, PlaceholderText = "one address a line" };
+        _events = new CheckedListBox { Dock = DockStyle.Fill, CheckOnClick = true, Height = 110, AccessibleName = "Events to send" };
+        _severity = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220 };
+        _reports = new CheckBox { Text = "Also send the monthly &report", AutoSize = true };
+        _secret = new TextBox { Dock = DockStyle.Fill, ReadOnly = true, Visible = false, AccessibleName = "Signing secret" };
+        _copy = new Button { Text = "&Copy", AutoSize = true, Visible = false };
+        _secretNote = Ui.Note("The signing secret is shown only this once: copy it into the system that receives the webhook now.", TextRole.Warning);
+        _secretNote.Visible = false;
+
+        Ui.Row(Grid, "&Name", _name);
+        if (method.IsSmtp)
+        {
+            BuildSmtpFields();
+        }
+        else
+        {
+            BuildTargetField();
+        }
+        foreach (var e in _printerEvents)
+        {
+            _events.Items.Add(e.Name, true);
+        }
+        _severity.Items.AddRange(["Errors only", "Warnings and errors"]);
+        _severity.SelectedIndex = 1;
+        Ui.Row(Grid, "Even&ts", _events);
+        Ui.Row(Grid, "M&inimum severity", _severity);
+        Ui.Full(Grid, _reports);
+        Ui.Full(Grid, _secretNote, 8);
+        var secretRow = new TableLayoutPanel { AutoSize = true, ColumnCount = 2, Dock = DockStyle.Fill };
+        secretRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        secretRow.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+        secretRow.Controls.Add(_secret, 0, 0);
+        secretRow.Controls.Add(_copy, 1, 0);
+        Ui.Full(Grid, secretRow);
+        if (existing != null)
+        {
+            LoadEvents(existing);
+        }
+        OkButton.Text = "Save and test";
+        _reports.CheckedChanged += OnReportsChanged;
+        _copy.Click += OnCopyClicked;
+    }
 
     /// <summary>The target row: the box hides its text unless the check box
     /// beside it is ticked. An existing destination keeps its saved target

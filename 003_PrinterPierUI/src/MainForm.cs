@@ -76,6 +76,7 @@ internal sealed class MainForm : Form
         infoRow.Controls.Add(_planLabel);
 
         TableLayoutPanel root = new() { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 6 };
+        root.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); // the one column takes the window's width, not its widest row's
         // Only row 4, the tabs, stretches; every other row takes its content's height.
         for (int r = 0; r < 6; r++) root.RowStyles.Add(r == 4 ? new RowStyle(SizeType.Percent, 100) : new RowStyle(SizeType.AutoSize));
         root.Controls.Add(infoRow, 0, 0);

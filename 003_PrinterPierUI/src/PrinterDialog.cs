@@ -27,6 +27,54 @@ internal sealed class PrinterDialog : DialogBase
     private readonly TextBox _result;
     private Button? _test;
 
+    public PrinterDialog(UiContext ctx, PrinterConfig? existing, List<ProfileInfo> profiles)
+        : base(existing is null ? "Add printer" : "Edit printer", new Size(620, 640))
+    {
+        _ctx = ctx;
+        _existing = existing;
+        _address = new TextBox { Dock = DockStyle.Fill, Text = existing?.Address ?? "", PlaceholderText = "192.168.1.50 or a host name" };
+        _profile = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 };
+        foreach (var p in profiles) _profile.Items.Add(p.Profile.Name);
+        // A printer whose profile is gone gets the first one offered.
+        _profile.SelectedItem = existing?.ProfileName;
+        if (_profile.SelectedIndex < 0 && _profile.Items.Count > 0) _profile.SelectedIndex = 0;
+        _name = new TextBox { Dock = DockStyle.Fill, Text = existing?.Name ?? "", PlaceholderText = "optional: the name the printer reports" };
+        _location = new TextBox { Dock = DockStyle.Fill, Text = existing?.Location ?? "", PlaceholderText = "optional, for example 2nd floor" };
+        _enabled = new CheckBox { Text = "&Watch this printer", AutoSize = true, Checked = existing?.Enabled ?? true };
+        _ownLevel = new CheckBox { Text = "Its own toner &alert level (%)", AutoSize = true, Checked = existing?.TonerLowPercent is not null };
+        _level = new NumericUpDown { Minimum = 1, Maximum = 99, Width = 70, Value = Math.Clamp(existing?.TonerLowPercent ?? 10, 1, 99), Enabled = _ownLevel.Checked };
+        _oidTotal = new TextBox { Dock = DockStyle.Fill, Text = existing?.TotalCounterOid ?? "" };
+        _oidBlack = new TextBox { Dock = DockStyle.Fill, Text = existing?.BlackCounterOid ?? "" };
+        _oidColor = new TextBox { Dock = DockStyle.Fill, Text = existing?.ColorCounterOid ?? "" };
+        _advanced = new CheckBox { Text = "Ad&vanced: page counter OIDs from the printer's manual", AutoSize = true, Checked = _oidTotal.Text.Length + _oidBlack.Text.Length + _oidColor.Text.Length > 0 };
+        _advancedPanel = Ui.FormGrid();
+        _advancedPanel.Padding = new Padding(20, 0, 0, 0);
+        _advancedPanel.Visible = _advanced.Checked;
+        Ui.Row(_advancedPanel, "Total pages OID", _oidTotal);
+        Ui.Row(_advancedPanel, "Black pages OID", _oidBlack);
+        Ui.Row(_advancedPanel, "Color pages OID", _oidColor);
+        _result = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 150, Dock = DockStyle.Fill, AccessibleName = "Test result" };
+        _test = new Button { Text = "&Test", AutoSize = true };
+
+        Ui.Row(Grid, "A&ddress", _address);
+        Ui.Row(Grid, "SNMP &profile", _profile);
+        Ui.Row(Grid, "&Name", _name);
+        Ui.Row(Grid, "&Location", _location);
+        Ui.Full(Grid, _enabled);
+        var level = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+        level.Controls.Add(_ownLevel);
+        level.Controls.Add(_level);
+        Ui.Full(Grid, level);
+        Ui.Full(Grid, _advanced);
+        Ui.Full(Grid, _advancedPanel);
+        Ui.Full(Grid, _test, 8);
+        Ui.Full(Grid, Ui.Muted("Test reads the printer once with the address and profile above. Nothing is saved."));
+        Ui.Full(Grid, _result);
+        _advanced.CheckedChanged += Advanced_Changed;
+        _ownLevel.CheckedChanged += OwnLevel_Changed;
+        _test.Click += Test_Click;
+    }
+
     private bool Validate(out string error)
     {
         error = "";
@@ -56,7 +104,7 @@ internal sealed class PrinterDialog : DialogBase
         PrinterReading? reading = null;
         var (ok, msg) = await _ctx.TryAsync(async () =>
         {
-            reading = await _ctx.Client.CallAsync<PrinterReading>("profile.test", new ProfileTest(_address.Text.Trim(), profile, Profile: null), default);
+            reading = await _ctx.Client.CallAsync<PrinterReading>("profile.test", new ProfileTest(_address.Text.Trim(), profile, null, null, null, null), default);
         });
         // reading stays null when the call fails, so the returned message, or a fallback, is shown
         // instead.

@@ -253,7 +253,7 @@ internal sealed class PrintersTab : TabBase
             var name = s.Description.Length > 0 ? s.Description : s.Key;
             // For waste toner the percent is how full it is, not what is left; for other supplies
             // IsEmpty wins over any reported percent.
-            var text = s.Kind == SupplyKind.WasteToner ? (s.Percent is { } used ? used + "% full" : "level not reported")
+            var text = s.Kind == SupplyKind.Waste ? (s.Percent is { } used ? used + "% full" : "level not reported")
                 : !s.IsEmpty && s.Percent is { } left ? left + "%"
                 : s.IsEmpty ? "empty" : "level not reported";
             AddBar(t, name, s.Percent, kind, text);

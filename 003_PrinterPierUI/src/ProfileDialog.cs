@@ -29,6 +29,60 @@ namespace PrinterPier.UI
         /// <summary>The name the caller should re-select after a save.</summary>
         public string? SavedName { get; private set; }
 
+        public ProfileDialog(UiContext ctx, ProfileInfo? existing)
+            : base(existing is null ? "Add SNMP profile" : "Edit SNMP profile", new Size(600, 640))
+        {
+            _ctx = ctx;
+            _existing = existing;
+            var p = existing?.Profile;
+            // Secrets are never shown again; an empty box keeps the saved one.
+            var saved = existing?.HasSecret == true ? "saved: leave empty to keep it" : "";
+            // The name is the profile's key, so an existing profile keeps it.
+            _name = new TextBox { Dock = DockStyle.Fill, Text = p?.Name ?? "", ReadOnly = existing is not null };
+            _version = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 220 };
+            _version.Items.AddRange(new object[] { "v1", "v2c", "v3 (user name and passwords)" });
+            _version.SelectedIndex = (int)(p?.Version ?? SnmpVersion.V2c);
+            _community = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = saved };
+            _user = new TextBox { Dock = DockStyle.Fill, Text = p?.UserName ?? "" };
+            _auth = Choice(Enum.GetNames(typeof(SnmpAuth)), (p?.Auth ?? SnmpAuth.SHA1).ToString());
+            _authPassword = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = saved };
+            _priv = Choice(Enum.GetNames(typeof(SnmpPriv)), (p?.Priv ?? SnmpPriv.AES128).ToString());
+            _privPassword = new TextBox { Dock = DockStyle.Fill, UseSystemPasswordChar = true, PlaceholderText = saved };
+            _v2 = Ui.FormGrid();
+            _v3 = Ui.FormGrid();
+            _v2.Padding = _v3.Padding = new Padding(0);
+            Ui.Row(_v2, "&Community string", _community);
+            Ui.Row(_v3, "&User name", _user);
+            Ui.Row(_v3, "&Authentication", _auth);
+            Ui.Row(_v3, "Authentication pass&word", _authPassword);
+            Ui.Row(_v3, "P&rivacy", _priv);
+            Ui.Row(_v3, "Privacy pass&phrase", _privPassword);
+            _testAddress = new TextBox { Width = 220, PlaceholderText = "192.168.1.50" };
+            _result = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Height = 150, Dock = DockStyle.Fill, AccessibleName = "Test result" };
+
+            Ui.Row(Grid, "&Name", _name);
+            Ui.Row(Grid, "SNMP &version", _version);
+            Ui.Full(Grid, _v2);
+            Ui.Full(Grid, _v3);
+            Ui.Full(Grid, Ui.Muted("Secrets are stored encrypted on this computer and are never shown again."));
+            var testBar = Ui.Bar();
+            testBar.Controls.Add(new Label { Text = "Test against the printer at", AutoSize = true, Margin = new Padding(0, 6, 6, 0) });
+            testBar.Controls.Add(_testAddress);
+            _test = Ui.BtnAsync(testBar, "&Test", TestAsync);
+            Ui.Full(Grid, testBar, 8);
+            Ui.Full(Grid, _result);
+            _version.SelectedIndexChanged += (_, _) => ShowVersion();
+            ShowVersion();
+        }
+
+        private static ComboBox Choice(string[] names, string selected)
+        {
+            var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 };
+            box.Items.AddRange(names);
+            box.SelectedItem = selected;
+            return box;
+        }
+
         /// <summary>
         /// Index 0 is v1 and 2 is v3. Anything else, including 1 and -1 for no selection, counts as
         /// v2c.

@@ -122,7 +122,7 @@ namespace PrinterPier.UI
                 Ui.Sub(item, v3 ? p.Profile.UserName ?? "" : "");
                 // Lower-cases the enum name None, e.g. "None / None" becomes "none / none".
                 Ui.Sub(item, v3 ? $"{p.Profile.Auth} / {p.Profile.Priv}".Replace("None", "none") : "");
-                Ui.Sub(item, p.HasSecret ? "Yes" : "No: edit to set it", p.HasSecret ? PillKind.Good : PillKind.Warn);
+                Ui.Sub(item, p.HasSecret ? "Yes" : "No: edit to set it", p.HasSecret ? PillKind.Ok : PillKind.Warn);
                 _list.Items.Add(item);
                 if (p.Profile.Name == keep) item.Selected = true;
             }
@@ -144,7 +144,7 @@ namespace PrinterPier.UI
             if (p is null) return;
             if (!UiContext.Confirm(this, $"Delete the SNMP profile \"{p.Profile.Name}\" and its saved secret?\r\n\r\nPrinters that use it must be moved to another profile first.")) return;
             var ok = await Ctx.RunAsync(this, () => Ctx.Client.CallAsync("profile.delete",
-                new ProfileDelete(p.Profile.Name)), null, "Profile deleted.");
+                new ControlServer.ProfileDelete(p.Profile.Name)), null, "Profile deleted.");
             // Reloads only when the delete succeeded.
             if (ok) await LoadAsync();
         }

@@ -25,6 +25,7 @@ namespace PrinterPier.UI
         private static Mutex? CreateMutex(string name, out bool createdNew)
         {
             createdNew = false;
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return new Mutex(true, name, out createdNew); // no ACLs off Windows
             try
             {
                 var security = new MutexSecurity();
@@ -38,6 +39,7 @@ namespace PrinterPier.UI
 
         internal static EventWaitHandle? CreateShowEvent(string name)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return null; // no ACLs off Windows
             try
             {
                 var security = new EventWaitHandleSecurity();

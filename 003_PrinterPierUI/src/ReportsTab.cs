@@ -144,7 +144,7 @@ internal sealed class ReportsTab : TabBase
             ApplyMailState();
             // The hosted recipient list is fetched the first time hosted mode is chosen, not
             // before.
-            if (SelectedMode() == ReportMailMode.SolmevioHosted && !_recipLoaded) { _ = LoadRecipientsAsync(explicitRefresh: false); }
+            if (SelectedMode() == ReportMailMode.Solmevio && !_recipLoaded) { _ = LoadRecipientsAsync(explicitRefresh: false); }
         };
         _mailDest.SelectedIndexChanged += (_, _) => MailDirty();
         _mailTest.Visible = false;
@@ -218,7 +218,7 @@ internal sealed class ReportsTab : TabBase
             _ = LoadListAsync();     // picks up a report the service built on the 1st
         }
         // Keep an unconfirmed recipient's status current while the addressee is deciding.
-        if (_ticks % 20 == 0 && SelectedMode() == ReportMailMode.SolmevioHosted && _recipients.Any(r => r.State == "Waiting"))
+        if (_ticks % 20 == 0 && SelectedMode() == ReportMailMode.Solmevio && _recipients.Any(r => r.State == "Waiting"))
         {
             _ = LoadRecipientsAsync(false);
         }
@@ -284,7 +284,7 @@ internal sealed class ReportsTab : TabBase
                 MonthlyReportEnabled = _enabled.Checked, ReportHour = (int)_hour.Value, ReportTitle = _title.Text.Trim(), ReportCopyFolder = _copy.Text.Trim(),
             };
             await Ctx.Client.CallAsync("settings.general", settings);
-        }, busy: "Saving...", success: "Report settings saved."))
+        }, busy: "Saving...", done: "Report settings saved."))
         { _dirty = false; await Ctx.GetSettingsAsync(); }
     }
 
@@ -306,7 +306,7 @@ internal sealed class ReportsTab : TabBase
     /// These indexes follow the order of the items added to _mailMode, and the same mapping is used
     /// when a stored mode is loaded.
     /// </summary>
-    private ReportMailMode SelectedMode() => _mailMode.SelectedIndex switch { 1 => ReportMailMode.OwnSmtp, 2 => ReportMailMode.SolmevioHosted, _ => ReportMailMode.Off };
+    private ReportMailMode SelectedMode() => _mailMode.SelectedIndex switch { 1 => ReportMailMode.OwnSmtp, 2 => ReportMailMode.Solmevio, _ => ReportMailMode.Off };
     /// <summary>
     /// A destination only applies in own-server mode. An index outside the parallel list gives
     /// null, the same as the "every destination" entry.
@@ -322,7 +322,7 @@ internal sealed class ReportsTab : TabBase
         _mailDest.Enabled = can && mode == ReportMailMode.OwnSmtp;
         Ui.SetAllowed(_mailSave, can);
         Ui.SetAllowed(_mailTestBtn, can && mode != ReportMailMode.Off);
-        var hosted = mode == ReportMailMode.SolmevioHosted && plan.MonthlyReport;
+        var hosted = mode == ReportMailMode.Solmevio && plan.MonthlyReport;
         _destRow.Visible = _ownHelp.Visible = mode == ReportMailMode.OwnSmtp;
         _recipList.Visible = _recipBar.Visible = hosted;
         var selected = SelectedRecipient();
@@ -345,7 +345,7 @@ internal sealed class ReportsTab : TabBase
         // "Mail it again" needs a finished month (not to-date), a saved mail mode other than Off,
         // and both a PDF and an Excel file in the folder. The folder! use is reached only when
         // month is not null, which implies the folder is not null.
-        Ui.SetAllowed(_mailAgain, can && month is not null && _mailInfo?.Mode is ReportMailMode.OwnSmtp or ReportMailMode.SolmevioHosted && FirstFile(folder!, ".pdf") is not null && FirstFile(folder!, ".xlsx") is not null);
+        Ui.SetAllowed(_mailAgain, can && month is not null && _mailInfo?.Mode is ReportMailMode.OwnSmtp or ReportMailMode.Solmevio && FirstFile(folder!, ".pdf") is not null && FirstFile(folder!, ".xlsx") is not null);
         // Without loaded mail info the pattern fails, so no warning is shown before the first
         // load.
         bool noDestinations = mode == ReportMailMode.OwnSmtp && _mailInfo?.Destinations is { Count: 0 };
@@ -354,7 +354,7 @@ internal sealed class ReportsTab : TabBase
         bool noneTakesIt = mode == ReportMailMode.OwnSmtp && SelectedDestination() is null && _mailInfo?.Destinations is { Count: > 0 } all && !all.Any(d => d.ReceivesReport);
         _mailNote.Text = !plan.MonthlyReport
             ? "The monthly meter report is part of the paid plans (and the 7-day trial): upgrade at https://www.vendor.example/products_services."
-            : mode == ReportMailMode.SolmevioHosted
+            : mode == ReportMailMode.Solmevio
                 ? "SOLMEVIO sends the report for you, to the people you add below. SOLMEVIO first emails each of them a confirmation link; the report goes only to those who clicked it. The report is also always saved on this computer. Press \"Send test mail\" to check that it reaches the people below."
             : mode != ReportMailMode.OwnSmtp
                 ? "The report is not mailed. It is saved on this computer, and announced by notification."
@@ -392,7 +392,7 @@ internal sealed class ReportsTab : TabBase
             _mailLoading = true;
             try
             {
-                _mailMode.SelectedIndex = info.Mode switch { ReportMailMode.OwnSmtp => 1, ReportMailMode.SolmevioHosted => 2, _ => 0 };
+                _mailMode.SelectedIndex = info.Mode switch { ReportMailMode.OwnSmtp => 1, ReportMailMode.Solmevio => 2, _ => 0 };
                 // Both lists are cleared and refilled together so they keep the same indexes.
                 _destIds.Clear();
                 _mailDest.Items.Clear();
@@ -411,7 +411,7 @@ internal sealed class ReportsTab : TabBase
             finally { _mailLoading = false; }
         }
         ApplyMailState();
-        if (SelectedMode() == ReportMailMode.SolmevioHosted && !_recipLoaded) { await LoadRecipientsAsync(explicitRefresh: false); }
+        if (SelectedMode() == ReportMailMode.Solmevio && !_recipLoaded) { await LoadRecipientsAsync(explicitRefresh: false); }
         // The Mailed column reads _mailInfo, so the list is rebuilt after every mail load.
         await LoadListAsync();     // the latest mail may have been sent, and its status shows in the list
     }
@@ -506,7 +506,7 @@ internal sealed class ReportsTab : TabBase
 
     private async Task SaveMailAsync()
     {
-        if (await Ctx.RunAsync(this, () => Ctx.Client.CallAsync("reportmail.set", new ReportMailSet(SelectedMode(), SelectedDestination())), busy: "Saving...", success: "Mail settings saved."))
+        if (await Ctx.RunAsync(this, () => Ctx.Client.CallAsync("reportmail.set", new ReportMailSet(SelectedMode(), SelectedDestination())), busy: "Saving...", done: "Mail settings saved."))
         {
             _mailDirty = false;
             // Clearing the flag makes the LoadMailAsync below fetch the recipients again if hosted
@@ -521,7 +521,7 @@ internal sealed class ReportsTab : TabBase
         ReportMailTestResult? result = null;
         // TryAsync hands back the error text, which is shown under the button instead of only in
         // the status line.
-        var (ok, error) = await Ctx.TryAsync(async () => result = await Ctx.Client.CallAsync<ReportMailTestResult>("reportmail.test", new ReportMailTestRequest(SelectedDestination(), SelectedMode() == ReportMailMode.SolmevioHosted)), busy: "Sending a test mail...");
+        var (ok, error) = await Ctx.TryAsync(async () => result = await Ctx.Client.CallAsync<ReportMailTestResult>("reportmail.test", new ReportMailTestRequest(SelectedDestination(), SelectedMode() == ReportMailMode.Solmevio)), busy: "Sending a test mail...");
         var message = ok ? result?.Message ?? "" : error ?? "";
         _mailTest.Text = message;
         _mailTest.Visible = message.Length > 0;

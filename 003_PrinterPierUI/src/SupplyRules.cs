@@ -11,7 +11,7 @@ internal static class SupplyRules
     /// </summary>
     public static Level Classify(SupplyReading s, int threshold)
     {
-        if (s.Kind == SupplyKind.WasteReceptacle)
+        if (s.Kind == SupplyKind.Waste)
         {
             return s.Percent is null ? Level.Unknown :
                 s.Percent >= 95 ? Level.Bad : s.Percent >= 80 ? Level.Warn : Level.Ok;
@@ -46,11 +46,11 @@ internal static class SupplyRules
         {
             // A reported percent wins over the empty flag; "?" means neither is known.
             var value = s.Percent is int p ? p + "%" : s.IsEmpty ? "0%" : "?";
-            if (s.Kind == SupplyKind.WasteReceptacle)
+            if (s.Kind == SupplyKind.Waste)
             {
                 parts.Add("Waste " + value);
             }
-            else if (s.Kind != SupplyKind.Media)
+            else
             {
                 parts.Add(Letter(s) + " " + value);
             }

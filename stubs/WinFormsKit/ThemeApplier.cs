@@ -1,0 +1,24 @@
+// Stands in for SOLMEVIO.Tools.WinFormsKit's text roles: the colour and size a piece of text gets from what it says.
+namespace SOLMEVIO.Tools.WinFormsKit;
+
+public enum TextRole { Inline, Success, Ok, Warning, Error, Muted, Secondary, Hint, Small }
+
+public static class ThemeApplier
+{
+    /// <summary>
+    /// Can be applied again and again: Small takes a smaller font, every other role the ambient one.
+    /// </summary>
+    public static void SetRole(this Control control, TextRole role)
+    {
+        control.ForeColor = role switch
+        {
+            TextRole.Success or TextRole.Ok => Color.FromArgb(0, 120, 40),
+            TextRole.Warning => Color.FromArgb(150, 85, 0),
+            TextRole.Error => Color.FromArgb(190, 20, 20),
+            TextRole.Muted or TextRole.Secondary or TextRole.Hint or TextRole.Small => SystemColors.GrayText,
+            _ => SystemColors.ControlText,
+        };
+        if (role == TextRole.Small) control.Font = new Font(ThemeManager.Font.FontFamily, ThemeManager.Font.Size - 1);
+        else control.ResetFont();
+    }
+}
