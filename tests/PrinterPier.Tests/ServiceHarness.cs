@@ -51,6 +51,14 @@ public sealed class ServiceHarness : IAsyncDisposable
     }
 }
 
+/// <summary>A paid plan, which the licence stand-in never gives: only a test's own gate reaches it.</summary>
+public sealed class PaidGate : ILicenseGate
+{
+    public Plan Plan { get; } = new("Licensed", null, ChatAlerts: true, MonthlyReport: true);
+    public string Text => "Licensed (test)";
+    public Task RefreshAsync() => Task.CompletedTask;
+}
+
 /// <summary>Tests that use the default pipe and data folder run one at a time.</summary>
 [CollectionDefinition("service", DisableParallelization = true)]
 public sealed class ServiceCollection;

@@ -12,13 +12,6 @@ namespace PrinterPier.Tests.Reports;
 [Collection("service")]
 public sealed class ReportJobsTests
 {
-    /// <summary>A paid plan, which the licence stand-in never gives.</summary>
-    private sealed class PaidGate : ILicenseGate
-    {
-        public Plan Plan { get; } = new("Licensed", null, ChatAlerts: true, MonthlyReport: true);
-        public string Text => "Licensed (test)";
-        public Task RefreshAsync() => Task.CompletedTask;
-    }
 
     private static readonly DateTimeOffset Nov1 = new(new DateTime(2026, 11, 1, 0, 0, 0, DateTimeKind.Local));
     private static readonly DateTimeOffset Dec1 = new(new DateTime(2026, 12, 1, 0, 0, 0, DateTimeKind.Local));
