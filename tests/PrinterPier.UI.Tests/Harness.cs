@@ -40,10 +40,13 @@ internal static class Harness
 
     private static async Task ServeAsync()
     {
-        while (true)
+        // The next instance listens before the answered one closes, so a tab's second call made meanwhile is not dropped.
+        Func<NamedPipeServerStream> listen = () => new(Paths.PipeName, PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        for (var next = listen(); ; )
         {
-            using var pipe = new NamedPipeServerStream(Paths.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            using var pipe = next;
             await pipe.WaitForConnectionAsync();
+            next = listen();
             var reader = new StreamReader(pipe, new UTF8Encoding(false));
             var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
             var request = JsonSerializer.Deserialize<ControlRequest>((await reader.ReadLineAsync())!, ControlJson.Options)!;

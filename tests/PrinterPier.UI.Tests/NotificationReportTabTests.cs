@@ -196,7 +196,7 @@ public class NotificationReportTabTests
     [Fact]
     public void QuietHoursAreReadAndSavedBack() => Harness.OnUi(async () =>
     {
-        var stored = new QuietHoursSetting(true, new TimeOnly(22, 30), new TimeOnly(6, 15), null);
+        var stored = new QuietHoursSetting(true, TimeOnly.FromDateTime(DateTime.Today.AddHours(22.5)), TimeOnly.FromDateTime(DateTime.Today.AddHours(6.25)), null);
         Harness.Answer((op, args) => op switch
         {
             "notif.quiet.get" => stored,
@@ -210,8 +210,8 @@ public class NotificationReportTabTests
         Assert.Equal("22:30", Harness.Field<DateTimePicker>(tab, "_quietStart").Value.ToString("HH:mm"));
         Harness.Field<DateTimePicker>(tab, "_quietEnd").Value = DateTime.Today.AddHours(7);
         Btn(tab, "Save quiet hours").PerformClick();
-        await Until(() => stored.End.Hour == 7);
-        Assert.Equal((true, new TimeOnly(22, 30), new TimeOnly(7, 0)), (stored.Enabled, stored.Start, stored.End));
+        await Until(() => stored.End.ToString() == "07:00:00");
+        Assert.Equal("True 22:30:00 07:00:00", $"{stored.Enabled} {stored.Start} {stored.End}");
     });
 
     [Fact]
