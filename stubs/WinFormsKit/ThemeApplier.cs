@@ -6,7 +6,8 @@ public enum TextRole { Inline, Success, Ok, Warning, Error, Muted, Secondary, Hi
 public static class ThemeApplier
 {
     /// <summary>
-    /// Can be applied again and again: Small takes a smaller font, every other role the ambient one.
+    /// Can be applied again and again: the role sets the colour, and Small a smaller font; a font the
+    /// caller set itself (such as a bold status line) is kept.
     /// </summary>
     public static void SetRole(this Control control, TextRole role)
     {
@@ -19,6 +20,5 @@ public static class ThemeApplier
             _ => SystemColors.ControlText,
         };
         if (role == TextRole.Small) control.Font = new Font(ThemeManager.Font.FontFamily, ThemeManager.Font.Size - 1);
-        else control.ResetFont();
     }
 }
