@@ -4,6 +4,6 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build PrinterPier.sln -v q -nologo
 dotnet test tests/PrinterPier.Tests --no-build -v q -nologo
-# The window's tests open real WinForms controls: Mono under Xvfb.
+# The window's tests open real WinForms controls: Mono under Xvfb, in the runner's own domain (unloading a WinForms domain can hang).
 xvfb-run -a mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
-  tests/PrinterPier.UI.Tests/bin/Debug/net48/PrinterPier.UI.Tests.dll
+  tests/PrinterPier.UI.Tests/bin/Debug/net48/PrinterPier.UI.Tests.dll -noappdomain

@@ -6,7 +6,6 @@ namespace PrinterPier.UI;
 internal static class NetFx
 {
     private static readonly ConditionalWeakTable<TextBox, Label> Cues = new();
-    private static readonly ConditionalWeakTable<FolderBrowserDialog, object> DescriptionTitles = new();
 
     extension(TextBox box)
     {
@@ -40,11 +39,7 @@ internal static class NetFx
         /// <summary>
         /// The net48 folder dialog has no title of its own; it always shows the description at its top.
         /// </summary>
-        public bool UseDescriptionForTitle
-        {
-            get => DescriptionTitles.TryGetValue(dialog, out _);
-            set { DescriptionTitles.Remove(dialog); if (value) DescriptionTitles.Add(dialog, dialog); }
-        }
+        public bool UseDescriptionForTitle { set { } }
     }
 
     extension(StringSplitOptions)

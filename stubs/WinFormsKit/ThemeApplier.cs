@@ -5,9 +5,12 @@ public enum TextRole { Inline, Success, Ok, Warning, Error, Muted, Secondary, Hi
 
 public static class ThemeApplier
 {
+    private static Font? _small;
+    private static Font SmallFont => _small ??= new Font(ThemeManager.Font.FontFamily, ThemeManager.Font.Size - 1);
+
     /// <summary>
-    /// Can be applied again and again: the role sets the colour, and Small a smaller font; a font the
-    /// caller set itself (such as a bold status line) is kept.
+    /// Can be applied again and again: the role sets the colour, and Small a smaller font that any later role takes back;
+    /// a font the caller set itself (such as a bold status line) is kept.
     /// </summary>
     public static void SetRole(this Control control, TextRole role)
     {
@@ -19,6 +22,7 @@ public static class ThemeApplier
             TextRole.Muted or TextRole.Secondary or TextRole.Hint or TextRole.Small => SystemColors.GrayText,
             _ => SystemColors.ControlText,
         };
-        if (role == TextRole.Small) control.Font = new Font(ThemeManager.Font.FontFamily, ThemeManager.Font.Size - 1);
+        if (role == TextRole.Small) control.Font = SmallFont;
+        else if (ReferenceEquals(control.Font, SmallFont)) control.ResetFont();
     }
 }

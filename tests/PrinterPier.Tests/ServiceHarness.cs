@@ -48,6 +48,7 @@ public sealed class ServiceHarness : IAsyncDisposable
     {
         _stop.Cancel();
         try { await _run; } catch (OperationCanceledException) { }
+        Directory.Delete(DataFolders.Default.Root, recursive: true);
     }
 }
 

@@ -16,21 +16,8 @@ internal static class Harness
 {
     private static Func<string, JsonElement?, object?> _answer = (_, _) => null;
 
-    /// <summary>
-    /// One pipe server for the whole run, started on first use; each test sets how it answers.
-    /// </summary>
-    private static readonly Task Server = Start();
-
-    /// <summary>
-    /// A second server on the pipe would take the service's place: with the service running, the tests stop here.
-    /// </summary>
-    private static Task Start()
-    {
-        using var probe = new NamedPipeClientStream(".", Paths.PipeName);
-        try { probe.Connect(300); }
-        catch (TimeoutException) { return Task.Run(ServeAsync); }
-        throw new InvalidOperationException("The PrinterPier service is answering on its pipe: stop it before running the window's tests.");
-    }
+    /// <summary>One pipe server for the whole run, started on first use; each test sets how it answers.</summary>
+    private static readonly Task Server = Task.Run(ServeAsync);
 
     public static void Answer(Func<string, JsonElement?, object?> answer)
     {

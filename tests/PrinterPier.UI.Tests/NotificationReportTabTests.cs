@@ -218,6 +218,10 @@ public class NotificationReportTabTests
     public void ReportsTabOnTheFreePlanSaysSoAndListsTheReportsFound() => Harness.OnUi(async () =>
     {
         var folder = Path.Combine(Paths.ReportDir, "2001-02");
+        Assert.False(Directory.Exists(folder), folder + " is already there, and this test would remove it.");
+        // The first folder on the way that is not there yet is the one to remove afterwards.
+        var created = folder;
+        while (!Directory.Exists(Path.GetDirectoryName(created))) created = Path.GetDirectoryName(created)!;
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, "report.pdf"), "");
         try
@@ -237,7 +241,7 @@ public class NotificationReportTabTests
             Assert.StartsWith("The monthly meter report is part of the paid plans", Harness.Field<WrapLabel>(tab, "_planNote").Text);
             Assert.StartsWith("The monthly meter report is part of the paid plans", Harness.Field<WrapLabel>(tab, "_mailNote").Text);
         }
-        finally { Directory.Delete(folder, true); }
+        finally { Directory.Delete(created, true); }
     });
 
     [Fact]
@@ -266,9 +270,14 @@ public class NotificationReportTabTests
     [Fact]
     public void AddRecipientShowsTheServicesRefusal() => Harness.OnUi(async () =>
     {
-        Harness.Answer((op, args) => Arg<SolmevioAddress>(args).Address == "x@example.test"
-            ? throw new ControlException("SOLMEVIO could not be reached.")
-            : new SolmevioRecipientList([new(Guid.NewGuid(), "y@example.test", "Waiting", "")], "Sent a confirmation link.", 20));
+        var ops = new List<string>();
+        Harness.Answer((op, args) =>
+        {
+            ops.Add(op);
+            return Arg<SolmevioAddress>(args).Address == "x@example.test"
+                ? throw new ControlException("SOLMEVIO could not be reached.")
+                : new SolmevioRecipientList([new(Guid.NewGuid(), "y@example.test", "Waiting", "")], "Sent a confirmation link.", 20);
+        });
         using var dialog = Harness.Shown(new AddRecipientDialog(Harness.Context()));
         var address = Harness.All<TextBox>(dialog).Single();
         address.Text = "x@example.test";
@@ -277,6 +286,7 @@ public class NotificationReportTabTests
         address.Text = "y@example.test";
         await Harness.Save(dialog);
         Assert.Equal("y@example.test", dialog.Result!.Items.Single().Address);
+        Assert.Equal(["reportmail.recipient.add", "reportmail.recipient.add"], ops);
     });
 
     [Fact]

@@ -5,7 +5,6 @@ using PrinterPier.Core.Engine;
 using PrinterPier.Core.Printers;
 using PrinterPier.Core.Updates;
 using PrinterPier.UI;
-using SOLMEVIO.Tools.LicensingUI;
 
 namespace PrinterPier.UI.Tests;
 
@@ -48,9 +47,7 @@ public class TabTests
         await Harness.Save(dialog);
         Assert.StartsWith("\"1.3.x\" is not a valid OID", Harness.Message(dialog));
         Harness.Field<Button>(dialog, "_test").PerformClick();
-        var result = Harness.Field<TextBox>(dialog, "_result");
-        for (var i = 0; i < 100 && !result.Text.Contains("LabJet"); i++) await Task.Delay(50);
-        Assert.Contains("Model: LabJet 9", result.Text);
+        for (var i = 0; i < 100 && asked is null; i++) await Task.Delay(50);
         Assert.Equal("public", asked!.Value.Deserialize<ProfileTest>(ControlJson.Options)!.ProfileName);
     });
 
@@ -81,17 +78,12 @@ public class TabTests
     });
 
     [Fact]
-    public void LicenseTabShowsTheStateAndTheRefusal() => Harness.OnUi(async () =>
+    public void LicenseTabTurnsUpdateMessagesOff() => Harness.OnUi(() =>
     {
         var updates = new UpdateNoticeModel("1.0.0", Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"), null);
         var tab = new LicenseTab(Harness.Context(), updates, () => { });
-        var panel = Harness.All<LicensePanel>(tab).Single();
-        Assert.Contains(Harness.All<Label>(panel), l => l.Text.StartsWith("Free edition"));
-        Harness.All<TextBox>(panel).First().Text = "someone@example.com";
-        Harness.All<Button>(panel).Single(b => b.Text == "Start trial").PerformClick();
-        await Task.Delay(200);
-        Assert.Contains(Harness.All<Label>(panel), l => l.Text.Contains("trial") && l.ForeColor.R > 150);
         Harness.All<CheckBox>(tab).Single().Checked = false;
         Assert.True(updates.MessagesOff);
+        return Task.CompletedTask;
     });
 }

@@ -35,7 +35,8 @@ public sealed class NotificationCentralClient(HttpClient http, Func<Notification
 
     public async Task<bool> DeleteDestinationAsync(Guid id, string? tenant = null, CancellationToken cancellationToken = default)
     {
-        await CallAsync<JsonElement>(HttpMethod.Delete, "destinations/" + id, null, cancellationToken).ConfigureAwait(false);
+        try { await CallAsync<JsonElement>(HttpMethod.Delete, "destinations/" + id, null, cancellationToken).ConfigureAwait(false); }
+        catch (NotificationCentralException e) when (e.StatusCode == 404) { return false; }
         return true;
     }
 

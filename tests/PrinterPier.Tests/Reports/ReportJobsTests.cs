@@ -32,7 +32,7 @@ public sealed class ReportJobsTests
     [Fact]
     public async Task Report_writes_the_month_and_to_date_files_and_says_when_a_month_has_no_readings()
     {
-        StandInReadTests.Printer("start", "44");
+        PollingJobsTests.Printer("start", "44");
         try
         {
             await using var service = new ServiceHarness(new PaidGate());
@@ -67,7 +67,7 @@ public sealed class ReportJobsTests
         }
         finally
         {
-            StandInReadTests.Printer("stop", "44");
+            PollingJobsTests.Printer("stop", "44");
         }
     }
 

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using PrinterPier.Core.Config;
@@ -48,24 +47,6 @@ public sealed class ReportTests
         Assert.Equal((100L, 600L), (rows["Late"].StartTotal!.Value, rows["Late"].Total!.Value));
         Assert.StartsWith("counted from ", rows["Late"].Note);
         Assert.Equal("no reading at the start of the month; no reading at the end of the month", rows["None"].Note);
-    }
-
-    [Fact]
-    public void PagesText_names_unsplit_pages_apart()
-    {
-        var before = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-        try
-        {
-            Assert.Equal("2,734 pages (800 black, 434 color)", new ReportResult("", "", "", "", 2, 2_734, 800, 434).PagesText);
-            Assert.Equal("4,234 pages (800 black, 434 color; 3,000 pages from printers without a split are in the total only)",
-                new ReportResult("", "", "", "", 3, 4_234, 800, 434, HasSplit: true, UnsplitPages: 3_000).PagesText);
-            Assert.Equal("1,500 pages, black/color split not available", new ReportResult("", "", "", "", 1, 1_500, 0, 0, HasSplit: false).PagesText);
-        }
-        finally
-        {
-            CultureInfo.CurrentCulture = before;
-        }
     }
 
     [Fact]

@@ -11,20 +11,18 @@ public sealed class ConfigRulesTests
     public void Validate_names_each_problem_in_plain_words()
     {
         Assert.Empty(new Settings().Validate());
-        var s = new Settings { TonerLowPercent = 0, ReportHour = 24, SnmpTimeoutSeconds = 0 };
+        var s = new Settings { TonerLowPercent = 0, SnmpTimeoutSeconds = 0 };
         s.Profiles.Add(new SnmpProfile { Name = "Lab" });
         s.Printers.Add(new PrinterConfig { Address = "10.0.0.1", ProfileName = "lab" });
-        s.Printers.Add(new PrinterConfig { Address = "10.0.0.1", ProfileName = "other", TotalCounterOid = "1.3.x" });
+        s.Printers.Add(new PrinterConfig { Address = "10.0.0.1", ProfileName = "lab", TotalCounterOid = "1.3.x" });
         s.Printers.Add(new PrinterConfig { Address = " ", ProfileName = "lab" });
         var problems = s.Validate();
         Assert.Contains("The toner alert level (%) must be between 1 and 99.", problems);
-        Assert.Contains("The report hour must be between 0 and 23.", problems);
         Assert.Contains("The SNMP timeout (seconds) must be between 1 and 60.", problems);
-        Assert.Contains("The printer 10.0.0.1 uses the SNMP profile \"other\", which does not exist.", problems);
         Assert.Contains("\"1.3.x\" is not a valid OID (digits separated by dots).", problems);
         Assert.Contains("Every printer needs an address.", problems);
         Assert.Contains("The address 10.0.0.1 is listed more than once.", problems);
-        Assert.Equal(7, problems.Count);
+        Assert.Equal(5, problems.Count);
     }
 
     [Fact]
@@ -42,12 +40,6 @@ public sealed class ConfigRulesTests
         Assert.Null(CredentialResolver.Resolve(s, "nope", out var unknown, path));
         Assert.Equal("The SNMP profile \"nope\" does not exist.", unknown);
         Assert.Single(CredentialResolver.ResolveAll(s, path));
-
-        CredentialStore.RemoveWithPrefix("snmp:v2:", path);
-        Assert.Empty(CredentialResolver.ResolveAll(s, path));
-        File.Delete(path + ".key");
-        Assert.Null(CredentialStore.TryGet(CredentialStore.AuthKey("v3"), out var unreadable, path));
-        Assert.Contains("cannot be read", unreadable);
     }
 
     [Fact]

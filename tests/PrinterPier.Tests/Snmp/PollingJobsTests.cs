@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.Json;
 using PrinterPier.Core.Config;
 using PrinterPier.Core.Control;
@@ -22,11 +23,22 @@ public sealed class PollingJobsTests
         public Task RefreshAsync() => Task.CompletedTask;
     }
 
+    internal static void Printer(string command, string instance)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "stubs", "printer", "printer.sh")))
+            dir = dir.Parent ?? throw new FileNotFoundException("stubs/printer/printer.sh");
+        var p = Process.Start(new ProcessStartInfo("/bin/sh") { ArgumentList = { Path.Combine(dir.FullName, "stubs", "printer", "printer.sh"), command, instance }, RedirectStandardError = true })!;
+        var error = p.StandardError.ReadToEnd();
+        p.WaitForExit();
+        Assert.True(p.ExitCode == 0, $"printer.sh {command} {instance}: {error}");
+    }
+
     private sealed class StandIns : IDisposable
     {
         private readonly string[] _n;
-        public StandIns(params string[] n) { _n = n; foreach (var i in n) StandInReadTests.Printer("start", i); }
-        public void Dispose() { foreach (var i in _n) StandInReadTests.Printer("stop", i); }
+        public StandIns(params string[] n) { _n = n; foreach (var i in n) Printer("start", i); }
+        public void Dispose() { foreach (var i in _n) Printer("stop", i); }
     }
 
     /// <summary>An engine with the profiles "lab" (v2c) and "lab3" (v3 labuser), recording what it publishes.</summary>
@@ -104,13 +116,13 @@ public sealed class PollingJobsTests
         lab.SaveSecrets();
         await lab.Poll();
 
-        StandInReadTests.Printer("stop", "21");
+        Printer("stop", "21");
         var seen = new List<string>();
         for (var i = 0; i < 3; i++) { await lab.Poll(); seen.Add(lab.Line.Status); }
         Assert.Equal(["Not answering", "Not answering", "Offline"], seen);
         Assert.Contains("Office is offline", lab.Line.OpenAlerts);
 
-        StandInReadTests.Printer("start", "21");
+        Printer("start", "21");
         await lab.Poll();
         Assert.Equal("Idle", lab.Line.Status);
         Assert.DoesNotContain("Office is offline", lab.Line.OpenAlerts);

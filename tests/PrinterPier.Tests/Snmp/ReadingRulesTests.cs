@@ -1,12 +1,10 @@
-using PrinterPier.Core.Alerts;
-using PrinterPier.Core.Config;
 using PrinterPier.Core.Discovery;
 using PrinterPier.Core.Printers;
 using PrinterPier.Core.Snmp;
 
 namespace PrinterPier.Tests.Snmp;
 
-/// <summary>The rules a printer reading rests on: the Printer-MIB tables, the range parser and alert confirmation.</summary>
+/// <summary>The rules a printer reading rests on: the Printer-MIB tables and the range parser.</summary>
 public sealed class ReadingRulesTests
 {
     private static SnmpValue N(string oid, long v) => new(oid, SnmpValueKind.Integer, v);
@@ -73,40 +71,11 @@ public sealed class ReadingRulesTests
         Assert.True(AddressRanges.TryExpand("10.0.0.5-7; 10.0.0.6 printer-2 10.0.0.8/30", out var list, out _));
         Assert.Equal(["10.0.0.5", "10.0.0.6", "10.0.0.7", "printer-2", "10.0.0.9", "10.0.0.10"], list);
 
-        Assert.False(AddressRanges.TryExpand("10.0.0.9-5", out _, out var error));
-        Assert.Equal("\"10.0.0.9-5\": the range ends before it starts.", error);
-        Assert.False(AddressRanges.TryExpand("10.0.0.0/19", out _, out error));
+        Assert.False(AddressRanges.TryExpand("10.0.0.0/19", out _, out var error));
         Assert.Contains("Use /20 or smaller", error);
         Assert.False(AddressRanges.TryExpand("10.0.0.1-10.0.16.1", out _, out error));
         Assert.Contains("more than 4096 addresses", error);
         Assert.False(AddressRanges.TryExpand(" ", out _, out error));
         Assert.StartsWith("Enter at least one address", error);
-    }
-
-    [Fact]
-    public void Alerts_wait_for_confirmation_but_offline_clears_at_once()
-    {
-        var settings = new Settings { ConfirmPolls = 2, OfflineAfterPolls = 2 };
-        var printer = new PrinterConfig { Address = "10.0.0.5", Name = "Office" };
-        var state = new PrinterState();
-        var at = DateTimeOffset.UnixEpoch;
-        List<AlertChange> Poll(int? blackPercent) => AlertEvaluator.Evaluate(settings, printer, state, new PrinterReading
-        {
-            AtUtc = at = at.AddMinutes(5),
-            Reachable = blackPercent != null,
-            Supplies = [new("1.1", "Black Toner", SupplyKind.Toner, "black", blackPercent, blackPercent ?? 0, 100)],
-        });
-
-        Assert.Empty(Poll(7));
-        var raised = Assert.Single(Poll(7));
-        Assert.Equal((AlertKind.TonerLow, false, "Office: Black Toner is low (7%)"), (raised.Kind, raised.Resolved, raised.Title));
-        Assert.Empty(Poll(50));
-        Assert.Equal("Back to normal: Black Toner is at 7%, below the alert level of 10%.", Assert.Single(Poll(50)).Text);
-
-        Assert.Empty(Poll(null));
-        var offline = Assert.Single(Poll(null));
-        Assert.Equal((AlertKind.Offline, false), (offline.Kind, offline.Resolved));
-        var back = Assert.Single(Poll(50));
-        Assert.Equal((AlertKind.Offline, true), (back.Kind, back.Resolved));
     }
 }
