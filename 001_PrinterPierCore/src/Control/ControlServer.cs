@@ -127,8 +127,16 @@ public sealed partial class ControlServer
         while (!ct.IsCancellationRequested)
         {
             // Each client gets a fresh instance. Once connected, the instance belongs to
-            // ServeAsync, which disposes it.
-            var pipe = CreatePipe();
+            // ServeAsync, which disposes it. While every instance is taken, this loop waits for a
+            // conversation to end instead of stopping.
+            NamedPipeServerStream pipe;
+            try { pipe = CreatePipe(); }
+            catch (IOException)
+            {
+                try { await Task.Delay(TimeSpan.FromSeconds(1), ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) { return; }
+                continue;
+            }
             try
             {
                 await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false);

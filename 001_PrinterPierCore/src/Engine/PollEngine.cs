@@ -467,6 +467,12 @@ public sealed partial class PollEngine
       lock (_lock) _discovery = new DiscoveryStatus { Message = "The scan stopped unexpectedly and was reported to SOLMEVIO.", FinishedUtc = _clock() };
       return DiscoveryStatus;
     }
+    catch (OperationCanceledException)
+    {
+      // A cancelled scan is no longer shown as running.
+      lock (_lock) { _discovery.Running = false; _discovery.FinishedUtc = _clock(); }
+      throw;
+    }
     finally
     {
       Interlocked.Exchange(ref _discoveryRunning, 0);

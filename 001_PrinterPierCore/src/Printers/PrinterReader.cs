@@ -45,8 +45,8 @@ public sealed class PrinterReader
                 "1.3.6.1.2.1.1.1.0",                          // sysDescr
                 "1.3.6.1.2.1.1.5.0",                          // sysName
                 "1.3.6.1.2.1.1.6.0",                          // sysLocation
-                "1.3.6.1.2.1.43.5.1.1.16.1",                  // prtGeneralPrinterName
-                "1.3.6.1.2.1.43.5.1.1.17.1",                  // prtGeneralSerialNumber
+                "1.3.6.1.2.1.43.5.1.1.16." + printerIndex,    // prtGeneralPrinterName
+                "1.3.6.1.2.1.43.5.1.1.17." + printerIndex,    // prtGeneralSerialNumber
                 "1.3.6.1.2.1.25.3.2.1.3." + printerIndex,     // hrDeviceDescr
                 "1.3.6.1.2.1.25.3.2.1.5." + printerIndex,     // hrDeviceStatus
                 "1.3.6.1.2.1.25.3.5.1.1." + printerIndex,     // hrPrinterStatus
@@ -55,9 +55,9 @@ public sealed class PrinterReader
             reading.SysDescr = Clip(TextOf("1.3.6.1.2.1.1.1.0"), 200);
             reading.SysName = Clip(TextOf("1.3.6.1.2.1.1.5.0"), 100);
             reading.Location = Clip(TextOf("1.3.6.1.2.1.1.6.0"), 100);
-            reading.Serial = Clip(TextOf("1.3.6.1.2.1.43.5.1.1.17.1"), 60);
+            reading.Serial = Clip(TextOf("1.3.6.1.2.1.43.5.1.1.17." + printerIndex), 60);
             string description = TextOf("1.3.6.1.2.1.25.3.2.1.3." + printerIndex);
-            string printerName = TextOf("1.3.6.1.2.1.43.5.1.1.16.1");
+            string printerName = TextOf("1.3.6.1.2.1.43.5.1.1.16." + printerIndex);
             // The model falls back from hrDeviceDescr to prtGeneralPrinterName and then to the
             // already clipped sysDescr.
             reading.Model = Clip(description.Length > 0 ? description : printerName.Length > 0 ? printerName : reading.SysDescr, 100);

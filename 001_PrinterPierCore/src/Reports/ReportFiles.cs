@@ -284,7 +284,7 @@ public static class ReportFiles
         // and some pages could not be split.
         if (r.HasSplit && r.UnsplitPages > 0)
         {
-            ws.Cell(row + 1, 1).SetValue($"{r.UnsplitPages:N0} pages are from printers without a black/color split: they are in Pages total only.");
+            ws.Cell(row + 1, 1).SetValue($"{N(r.UnsplitPages)} pages are from printers without a black/color split: they are in Pages total only.");
         }
 
         // This runs after every value is written, so widths fit the final contents.

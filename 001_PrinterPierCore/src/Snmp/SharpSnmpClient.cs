@@ -372,7 +372,7 @@ public sealed class SharpSnmpClient : ISnmpClient
     {
         "1.3.6.1.6.3.15.1.1.3.0" => "SNMPv3: the user name is not known to the printer.",
         "1.3.6.1.6.3.15.1.1.5.0" => "SNMPv3: the authentication password is wrong (or the protocol does not match).",
-        "1.3.6.1.6.3.15.1.1.4.0" => "SNMPv3: the printer does not support the security level.",
+        "1.3.6.1.6.3.15.1.1.1.0" => "SNMPv3: the printer does not support the security level.",
         "1.3.6.1.6.3.15.1.1.2.0" => "SNMPv3: the message was outside the printer's time window; try again.",
         "1.3.6.1.6.3.15.1.1.6.0" => "SNMPv3: the privacy password or protocol is wrong (the printer could not decrypt the request).",
         _ => "SNMPv3: the printer refused the request (" + oid + ")."
@@ -387,7 +387,7 @@ public sealed class SharpSnmpClient : ISnmpClient
         var raw = o.GetRaw();
         string text;
         // If decoding throws, the text stays empty and the value is treated as binary.
-        try { text = o.ToString(System.Text.Encoding.UTF8); }
+        try { text = o.ToString(System.Text.Encoding.UTF8).Trim('\0', ' '); }
         catch
         {
             text = "";
@@ -395,7 +395,7 @@ public sealed class SharpSnmpClient : ISnmpClient
         // Control characters other than \t \n \r, or an undecodable sequence, make the value binary.
         var text_ok = text.Length > 0 && text.All(c => !char.IsControl(c) || c is '\t' or '\n' or '\r') && !text.Contains('\uFFFD');
         // The raw octets are stored whatever the text check decides.
-        return new SnmpValue(oid, SnmpValueKind.OctetString, 0, text_ok ? text.Trim('\0', ' ') : "", raw);
+        return new SnmpValue(oid, SnmpValueKind.OctetString, 0, text_ok ? text : "", raw);
     }
 
     private static SnmpValue Convert(Variable v)

@@ -99,5 +99,21 @@ public sealed class CliJobsTests
         Assert.Contains("does not exist", output);
     }
 
+    [Fact]
+    public async Task The_pipe_answers_again_after_more_clients_than_it_has_instances()
+    {
+        await using var service = new ServiceHarness();
+        var held = new List<System.IO.Pipes.NamedPipeClientStream>();
+        for (var i = 0; i < 8; i++)
+        {
+            held.Add(new(".", Paths.PipeName, System.IO.Pipes.PipeDirection.InOut, System.IO.Pipes.PipeOptions.Asynchronous));
+            await held[^1].ConnectAsync(3000);
+        }
+        await Task.Delay(500);
+        held.ForEach(p => p.Dispose());
+        await Task.Delay(1500);
+        Assert.Equal(0, (await Cli("profile", "list")).Code);
+    }
+
     private static (int, string) Normalize((int Code, string Output) r) => (r.Code, r.Output.Replace("\r\n", "\n"));
 }

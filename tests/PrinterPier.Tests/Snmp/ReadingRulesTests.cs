@@ -31,6 +31,10 @@ public sealed class ReadingRulesTests
     }
 
     [Fact]
+    public void Text_padded_with_NULs_is_trimmed_not_taken_for_binary() =>
+        Assert.Equal("PierJet", SharpSnmpClient.FromOctets("1.3.6.1.2.1.1.5.0", new Lextm.SharpSnmpLib.OctetString("PierJet\0\0")).Text);
+
+    [Fact]
     public void Trays_give_percent_only_for_real_levels_and_a_name_from_the_row()
     {
         var trays = PrinterReader.ParseTrays(Table("1.3.6.1.2.1.43.8.2.1",
