@@ -154,9 +154,10 @@ internal sealed class DestinationDialog : DialogBase
         if (_smtp != null)
         {
             _host.Text = _smtp.Host;
-            // The clamp keeps a stored port inside 1 to 65535 before it reaches the box.
-            _port.Value = Math.Clamp(_smtp.Port, 1, 65535);
+            // The security is chosen first, so its handler cannot move the stored port. The clamp
+            // keeps a stored port inside 1 to 65535 before it reaches the box.
             _security.SelectedIndex = _smtp.Security switch { SmtpSecurity.Ssl => 1, SmtpSecurity.None => 2, _ => 0 };
+            _port.Value = Math.Clamp(_smtp.Port, 1, 65535);
             // This resets the default the handler compares against, so the next security change
             // treats the loaded security's port as the default.
             lastDefault = _security.SelectedIndex switch { 1 => 465, 2 => 25, _ => 587 };

@@ -342,7 +342,7 @@ internal sealed class MainForm : Form
                         add.Enabled = false;
                         (bool success, string message) = await _updateModel.AddToRatchetAsync();
                         _ctx.Say(message);
-                        if (success) row.Dispose(); else add.Enabled = true;
+                        if (success) { row.Dispose(); _updates.Visible = _updates.Controls.Count > 0; } else add.Enabled = true;
                     };
                     row.Controls.Add(add);
                 }

@@ -112,7 +112,7 @@ internal sealed class NotificationsTab : TabBase
 
         _quietOn.CheckedChanged += delegate
         {
-            _quietStart.Enabled = _quietEnd.Enabled = _quietOn.Checked;
+            _quietStart.Enabled = _quietEnd.Enabled = _quietOn.Checked && Ctx.CanChange;
             if (!_loading) _quietDirty = true;
         };
         _quietStart.ValueChanged += delegate { if (!_loading) _quietDirty = true; };
@@ -261,8 +261,8 @@ internal sealed class NotificationsTab : TabBase
         var keep = (_filter.SelectedItem as FilterItem)?.Destination.Id;
         // Skip(1) passes over the "All destinations" text entry. The comparison is ordered, so
         // reordered destinations also rebuild the filter.
-        var have = _filter.Items.Cast<object>().Skip(1).OfType<FilterItem>().Select(d => d.Destination.Id).ToList();
-        var want = list.Select(d => d.Id).ToList();
+        var have = _filter.Items.Cast<object>().Skip(1).OfType<FilterItem>().Select(d => (d.Destination.Id, d.Destination.Name)).ToList();
+        var want = list.Select(d => (d.Id, d.Name)).ToList();
         if (have.SequenceEqual(want)) return; // Deliveries reload after every Reload: do not rebuild when nothing changed
         // This stops SelectedIndexChanged from starting its own delivery load while the items are
         // rebuilt, because ReloadAsync loads deliveries right after this.
@@ -361,7 +361,7 @@ internal sealed class NotificationsTab : TabBase
                 _quietDirty = false;
             }
         }
-        catch (ControlException) { }
+        catch (ControlException ex) { if (Ctx.ServiceAlive) Ctx.Say(ex.Message); }
         catch (Exception e) when (e is not OutOfMemoryException) { UiContext.LogFailure(e, "Notifications.Quiet"); }
     }
 

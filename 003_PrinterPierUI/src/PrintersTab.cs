@@ -152,6 +152,9 @@ internal sealed class PrintersTab : TabBase
 
     private void FillList(IReadOnlyList<PrinterStatusLine> lines)
     {
+        // Items.Clear drops the list's own selection and raises SelectedIndexChanged, which clears
+        // _selected, so the printer to keep is taken first.
+        var keep = _selected;
         _list.BeginUpdate();
         try
         {
@@ -173,9 +176,7 @@ internal sealed class PrintersTab : TabBase
                 Ui.Sub(item, p.OpenAlerts.Count == 0 ? "" : p.OpenAlerts.Count == 1 ? p.OpenAlerts[0] : $"{p.OpenAlerts.Count} alerts: {p.OpenAlerts[0]}",
                     p.OpenAlerts.Count > 0 ? PillKind.Bad : null);
                 _list.Items.Add(item);
-                // The selection survives a rebuild through _selected, because Items.Clear drops
-                // the list's own selection.
-                if (_selected == p.Id) item.Selected = true;  // keep the selection across a rebuild
+                if (keep == p.Id) item.Selected = true;  // keep the selection across a rebuild
             }
         }
         finally { _list.EndUpdate(); }

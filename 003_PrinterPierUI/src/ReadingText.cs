@@ -33,7 +33,7 @@ namespace PrinterPier.UI
                 foreach (var s in r.Supplies)
                     sb.AppendLine("  " + (s.Description.Length > 0 ? s.Description : s.Key) + ": "
                         + (s.Percent is { } p ? p + "%" : s.IsEmpty ? "empty" : "level not reported")
-                        + (s.Kind == SupplyKind.Waste ? " full" : ""));
+                        + (s.Kind == SupplyKind.Waste && s.Percent is not null ? " full" : ""));
             }
             else sb.AppendLine("Supplies: the printer did not report any.");
 
