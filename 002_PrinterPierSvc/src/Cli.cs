@@ -75,7 +75,7 @@ public static class Cli
                     Help(o);
                     // Only an explicit help request exits with 0. Unknown commands and known
                     // commands with too few arguments print the help and exit with 1.
-                    return args[0] is "--help" or "-h" ? 0 : 1;
+                    return args[0].ToLowerInvariant() is "--help" or "-h" ? 0 : 1;
             }
         }
         catch (ControlException ex)
@@ -88,6 +88,12 @@ public static class Cli
         catch (TelteFen.NotificationCentral.Client.NotificationCentralException ex)
         {
             o.WriteLine("Refused: " + (ex.Detail ?? ex.Error));
+            return 1;
+        }
+        // A setting that takes a number was given something else.
+        catch (Exception ex) when (ex is FormatException or OverflowException)
+        {
+            o.WriteLine("Refused: The value must be a whole number.");
             return 1;
         }
     }
@@ -198,12 +204,12 @@ public static class Cli
             // none.
             community = lines.FirstOrDefault();
         }
-        else if (version == "v3" && args.Length >= 7)
+        else if (version == "v3" && args.Length >= 7 && Enum.TryParse<SnmpAuth>(args[5], true, out var authKind) && Enum.TryParse<SnmpPriv>(args[6], true, out var privKind))
         {
             profile.Version = SnmpVersion.V3;
             profile.UserName = args[4];
-            profile.Auth = Enum.Parse<SnmpAuth>(args[5], ignoreCase: true);
-            profile.Priv = Enum.Parse<SnmpPriv>(args[6], ignoreCase: true);
+            profile.Auth = authKind;
+            profile.Priv = privKind;
             int index = 0;
             // Secrets are taken in order and only for the parts that need one. With Auth none, the
             // privacy password is the first line. With both set, it is the second. Too few lines
@@ -486,7 +492,7 @@ public static class Cli
                 // Any security word other than "ssl" or "none" selects StartTls.
                 var security = args[5].ToLowerInvariant() switch { "ssl" => TelteFen.NotificationCentral.SmtpSecurity.Implicit, "none" => TelteFen.NotificationCentral.SmtpSecurity.None, _ => TelteFen.NotificationCentral.SmtpSecurity.StartTls };
                 if (!TelteFen.NotificationCentral.SmtpSettings.TryCreate(
-                        args[3], int.Parse(args[4]), security, args.Length > 8 ? args[8] : null, password,
+                        args[3], int.TryParse(args[4], out var port) ? port : 0, security, args.Length > 8 ? args[8] : null, password,
                         args[6], "PrinterPier", args[7].Split(','), out var settings, out string error))
                 { o.WriteLine("Refused: " + error); return 1; }
                 // A new destination receives printer.* and report.* events at Warning level and
