@@ -239,10 +239,10 @@ public static class AlertEvaluator
                     $"{name}: {thing} is full",
                     $"{thing} is {s.Percent}% full. Empty or replace it."));
             }
-            bool service = r.Alerts.Any(a => a.Code is 1109 or 1110);
+            bool wasteFull = r.Alerts.Any(a => a.Code is 1109 or 1110);
             // The device-wide waste condition is added only when no single container already
             // reported full.
-            if (service && !list.Any(c => c.Kind == AlertKind.WasteFull))
+            if (wasteFull && !list.Any(c => c.Kind == AlertKind.WasteFull))
             {
                 list.Add(("waste_full:device", AlertKind.WasteFull,
                     $"{name}: waste container is full", "The printer reports that a waste container is full."));

@@ -2,7 +2,7 @@ using PrinterPier.Core.Config;
 
 namespace PrinterPier.Core.Control;
 
-// The shapes the UI and the provider exchange over the control channel.
+// The shapes the UI and the service exchange over the control channel.
 
 /// <summary>A saved profile as the UI is allowed to see it.</summary>
 public sealed record ProfileInfo(SnmpProfile Profile, bool HasSecret);

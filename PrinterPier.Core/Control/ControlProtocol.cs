@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace PrinterPier.Core.Control;
 
-/// <summary>A request sent by a UI to the process holding the elevated worker.</summary>
+/// <summary>A request sent by a UI to the service's control server.</summary>
 public sealed class ControlRequest
 {
     public string Op { get; set; } = "";
@@ -19,7 +19,7 @@ public sealed class ControlResponse
     public bool Ok { get; set; }
     public string? Error { get; set; }
 
-    /// <summary>True when the failure was caused by elevation, not by the device.</summary>
+    /// <summary>True when the caller lacks administrator rights, not a failure of the device.</summary>
     public bool NeedsAdmin { get; set; }
 
     public JsonElement? Data { get; set; }

@@ -127,11 +127,10 @@ public sealed partial class ControlServer
                 {
                     throw new ControlException($"The monthly meter report is part of the paid plans (and the 7-day trial): upgrade at {UpgradeAddress}.");
                 }
-                var report = _engine.GenerateReport(rr.Year, rr.Month, rr.ToDate, DateTimeOffset.UtcNow)
+                var (r, pdfPath, excelPath) = _engine.GenerateReport(rr.Year, rr.Month, rr.ToDate, DateTimeOffset.UtcNow)
                              ?? throw new ControlException("There are no meter readings for that month yet. PrinterPier needs a snapshot of the first of the month: it takes one every month while the service runs.");
-                var (r, path, name) = report;
                 // The folder comes from the file path, e.g. Reports\March.pdf gives Reports.
-                return new ReportResult(r.MonthName, Path.GetDirectoryName(path)!, path, name, r.Rows.Count, r.TotalPages, r.BlackPages, r.ColorPages, r.HasSplit, r.UnsplitPages);
+                return new ReportResult(r.MonthName, Path.GetDirectoryName(pdfPath)!, pdfPath, excelPath, r.Rows.Count, r.TotalPages, r.BlackPages, r.ColorPages, r.HasSplit, r.UnsplitPages);
             }
 
             case "reportmail.get":
@@ -298,8 +297,7 @@ public sealed partial class ControlServer
 
             case "profile.save":
             {
-                var save = Arg<ProfileSave>(args);
-                SaveProfile(save);
+                SaveProfile(Arg<ProfileSave>(args));
                 return null;
             }
 
@@ -326,8 +324,7 @@ public sealed partial class ControlServer
 
             case "profile.test":
             {
-                var reading = await TestProfileAsync(Arg<ProfileTest>(args), ct).ConfigureAwait(false);
-                return reading;
+                return await TestProfileAsync(Arg<ProfileTest>(args), ct).ConfigureAwait(false);
             }
 
             default:

@@ -119,7 +119,7 @@ public sealed partial class ControlServer
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
             inBufferSize: 0, outBufferSize: 0,
             security, HandleInheritability.None,
-            additionalAccessRights: (PipeAccessRights)0);
+            additionalAccessRights: 0);
     }
 
     private async Task AcceptLoopAsync(CancellationToken ct)

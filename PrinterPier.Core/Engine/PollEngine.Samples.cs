@@ -28,6 +28,6 @@ public sealed partial class PollEngine
 
   /// <summary>Rebuilds a finished month's files without announcing them again; false when the month
   /// has no end snapshot or no meter data yet.</summary>
-  public bool IsMonthComplete(int year, int month) =>
+  public bool RebuildMonthReport(int year, int month) =>
     GenerateReport(year, month, toDate: false, _clock(), announce: false) is not null;
 }

@@ -81,13 +81,13 @@ public sealed partial class PollEngine
     _events = new EventLog(folders);
     _started = _clock();
     _mailer = new ReportMailer(folders, reportMail, _clock, () => Settings, () => _gate.Plan,
-      (y, m) => IsMonthComplete(y, m), hostedMail);
+      RebuildMonthReport, hostedMail);
   }
 
   /// <summary>Raised when the license re-check finds a different plan. Set before RunAsync.</summary>
   public Func<Plan, Task>? OnPlanChanged { get; set; }
 
-  /// <summary>Readings history (meter, status and supply levels under the printers folder).</summary>
+  /// <summary>Readings history (meter, status and supply levels in the History folder).</summary>
   public HistoryStore History => _history;
 
   /// <summary>Meter snapshots taken at the start of each month.</summary>
@@ -112,7 +112,7 @@ public sealed partial class PollEngine
     }
   }
 
-  /// <summary>Last known state of each printer (state.json content).</summary>
+  /// <summary>Last known state of each printer (State/printers.json content).</summary>
   public IReadOnlyDictionary<Guid, PrinterState> States
   {
     get
@@ -614,11 +614,11 @@ public sealed partial class PollEngine
         facts.Add(new("Color", report.ColorPages.ToString("N0")));
       }
       facts.Add(new("Saved in", folder));
-      _publisher.TryPublish(new EventRequest("local", "report.monthly",
+      _publisher.TryPublish(new EventRequest("local", AlertCatalog.ReportEventId,
         "PrinterPier meter report for " + report.MonthName, "Info", null,
         $"{report.Rows.Count} printers printed {report.TotalPages:N0} pages in {report.MonthName}. The PDF and Excel files are saved on this computer.", null, facts,
         $"report-{year:D4}{month:D2}", nowUtc, $"report:{year:D4}-{month:D2}"));
-      _events.Append(new EventLine(nowUtc, Guid.Empty, "", "report.monthly", false, "Meter report for " + report.MonthName + " built", folder));
+      _events.Append(new EventLine(nowUtc, Guid.Empty, "", AlertCatalog.ReportEventId, false, "Meter report for " + report.MonthName + " built", folder));
     }
     Log.Information("Monthly report {Month} written", $"{year:D4}-{month:D2}");
     return (report, pdf, xlsx);

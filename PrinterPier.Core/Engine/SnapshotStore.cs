@@ -36,7 +36,7 @@ public sealed class SnapshotStore
     {
         Directory.CreateDirectory(_folders.SnapshotDir);
         var file = FileFor(year, month);
-        // Indented, unlike the other stores; Json.Options still reads it back.
+        // Indented; Json.Options still reads it back.
         File.WriteAllText(file + ".tmp", JsonSerializer.Serialize(samples.ToList(), Json.Indented));
         File.Move(file + ".tmp", file, overwrite: true);
     }

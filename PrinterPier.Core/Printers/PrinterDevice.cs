@@ -23,7 +23,7 @@ public sealed record SupplyReading(
     /// <summary>
     /// Whether the reading is an empty cartridge.
     /// </summary>
-    public bool IsEmpty => (Kind == default || Kind == SupplyKind.Ink) && Level == 0;
+    public bool IsEmpty => (Kind == SupplyKind.Toner || Kind == SupplyKind.Ink) && Level == 0;
 }
 
 /// <summary>

@@ -285,7 +285,7 @@ public sealed class PrinterReader
             long max = N(row, 9, -2);       // prtInputMaxCapacity
             // Negative levels and capacities are the MIB's "unknown" or "some remaining" markers,
             // so no percentage is given for them.
-            int? pct = level >= 0 && max > 0 ? (int)Math.Clamp(level * 100 / max, 0, 100) : (int?)null;
+            int? pct = level >= 0 && max > 0 ? (int)Math.Clamp(level * 100 / max, 0, 100) : null;
             string name = S(row, 13); // prtInputName
             // A tray with no name is named after the last segment of its row, for example "Tray 3"
             // for "1.3".

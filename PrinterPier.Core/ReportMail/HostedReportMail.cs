@@ -1,3 +1,4 @@
+using PrinterPier.Core.Alerts;
 using ncm = TelteFen.NotificationCentral;
 
 namespace PrinterPier.Core.ReportMail;
@@ -7,7 +8,7 @@ public sealed record SmtpTarget(Guid Id, string Name, bool Enabled, IReadOnlyLis
 {
     /// <summary>Whether this route's event types take the monthly report; an empty list takes every type.</summary>
     public bool ReceivesReport => ncm.Local.LocalDispatchRules.EventTypeMatches(
-        EventTypes.Count == 0 ? new[] { "*" } : EventTypes, "report.monthly");
+        EventTypes.Count == 0 ? new[] { "*" } : EventTypes, AlertCatalog.ReportEventId);
 }
 
 /// <summary>One recipient of the monthly report in this computer's own settings — mail that never leaves the machine.</summary>

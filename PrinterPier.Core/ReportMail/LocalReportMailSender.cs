@@ -9,16 +9,16 @@ namespace PrinterPier.Core.ReportMail;
 /// </summary>
 public sealed class LocalReportMailSender : IReportMailSender
 {
-    private readonly LocalNotificationService gz;
+    private readonly LocalNotificationService _notifications;
 
     public LocalReportMailSender(LocalNotificationService notifications)
     {
-        gz = notifications;
+        _notifications = notifications;
     }
 
     public async Task<IReadOnlyList<SmtpTarget>> ListSmtpAsync(CancellationToken ct)
     {
-        var all = await gz.ListDestinationsAsync(cancellationToken: ct).ConfigureAwait(false);
+        var all = await _notifications.ListDestinationsAsync(cancellationToken: ct).ConfigureAwait(false);
         // Disabled SMTP routes are kept, with Enabled carried over. Only the kind is filtered,
         // case-insensitively, and the service's order is kept.
         return all.Where(d => string.Equals(d.Kind, "Smtp", StringComparison.OrdinalIgnoreCase))
@@ -30,8 +30,8 @@ public sealed class LocalReportMailSender : IReportMailSender
     /// Failures from the local service reach the caller as the service raised them.
     /// </summary>
     public Task<MailResult> SendAsync(MailRequest request, Guid destinationId, CancellationToken ct)
-        => gz.SendMailAsync(request, destinationId, ct);
+        => _notifications.SendMailAsync(request, destinationId, ct);
 
     public Task<MailResult> TestAsync(Guid destinationId, CancellationToken ct)
-        => gz.TestMailAsync(destinationId, ct);
+        => _notifications.TestMailAsync(destinationId, ct);
 }

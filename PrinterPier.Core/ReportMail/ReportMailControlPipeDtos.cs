@@ -1,13 +1,10 @@
-#nullable enable
-using System.Runtime.CompilerServices;
-using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
 using PrinterPier.Core.Config;
 
 namespace PrinterPier.Core.ReportMail
 {
     /// <summary>
-    /// One archived month entry of a printer's report mail history.
+    /// One archived month entry of the report mail history.
     /// </summary>
     public sealed record ReportMailMonth
     {
@@ -16,7 +13,7 @@ namespace PrinterPier.Core.ReportMail
         /// by name, such as System.Text.Json, rely on this, so renaming only one side breaks the
         /// binding.
         /// </summary>
-        public ReportMailMonth(string Month, string MonthName, string Status, string Reason, int Attempts, System.Nullable<System.DateTimeOffset> LastUtc, System.Nullable<System.DateTimeOffset> NextUtc, string Kind)
+        public ReportMailMonth(string Month, string MonthName, string Status, string Reason, int Attempts, DateTimeOffset? LastUtc, DateTimeOffset? NextUtc, string Kind)
         {
             this.Month = Month;
             this.MonthName = MonthName;
@@ -38,9 +35,9 @@ namespace PrinterPier.Core.ReportMail
 
         public int Attempts { get; init; }
 
-        public System.Nullable<System.DateTimeOffset> LastUtc { get; init; }
+        public DateTimeOffset? LastUtc { get; init; }
 
-        public System.Nullable<System.DateTimeOffset> NextUtc { get; init; }
+        public DateTimeOffset? NextUtc { get; init; }
 
         public string Kind { get; init; }
 
@@ -48,7 +45,7 @@ namespace PrinterPier.Core.ReportMail
         /// Out order follows the constructor, and positional deconstruction at call sites depends
         /// on it. Reorder both together.
         /// </summary>
-        public void Deconstruct(out string Month, out string MonthName, out string Status, out string Reason, out int Attempts, out System.Nullable<System.DateTimeOffset> LastUtc, out System.Nullable<System.DateTimeOffset> NextUtc, out string Kind)
+        public void Deconstruct(out string Month, out string MonthName, out string Status, out string Reason, out int Attempts, out DateTimeOffset? LastUtc, out DateTimeOffset? NextUtc, out string Kind)
         {
             Month = this.Month;
             MonthName = this.MonthName;
@@ -62,7 +59,7 @@ namespace PrinterPier.Core.ReportMail
     }
 
     /// <summary>
-    /// Per-printer outgoing-mail config + history payload.
+    /// Outgoing-mail config + history payload.
     /// </summary>
     public sealed record ReportMailInfo
     {
@@ -70,7 +67,7 @@ namespace PrinterPier.Core.ReportMail
         /// Arguments are not checked, since nullable annotations hold only at compile time. The
         /// lists are stored as given, not copied, so later changes by the caller show through.
         /// </summary>
-        public ReportMailInfo(ReportMailMode Mode, System.Nullable<System.Guid> DestinationId, bool Allowed, string Note, System.Collections.Generic.List<ReportMailDestination> Destinations, System.Collections.Generic.List<ReportMailMonth> Months)
+        public ReportMailInfo(ReportMailMode Mode, Guid? DestinationId, bool Allowed, string Note, List<ReportMailDestination> Destinations, List<ReportMailMonth> Months)
         {
             this.Mode = Mode;
             this.DestinationId = DestinationId;
@@ -82,7 +79,7 @@ namespace PrinterPier.Core.ReportMail
 
         public ReportMailMode Mode { get; init; }
 
-        public System.Nullable<System.Guid> DestinationId { get; init; }
+        public Guid? DestinationId { get; init; }
 
         public bool Allowed { get; init; }
 
@@ -93,11 +90,11 @@ namespace PrinterPier.Core.ReportMail
         /// unequal unless they share the same list instances, and a copy made with 'with' shares
         /// them too.
         /// </summary>
-        public System.Collections.Generic.List<ReportMailDestination> Destinations { get; init; }
+        public List<ReportMailDestination> Destinations { get; init; }
 
-        public System.Collections.Generic.List<ReportMailMonth> Months { get; init; }
+        public List<ReportMailMonth> Months { get; init; }
 
-        public void Deconstruct(out ReportMailMode Mode, out System.Nullable<System.Guid> DestinationId, out bool Allowed, out string Note, out System.Collections.Generic.List<ReportMailDestination> Destinations, out System.Collections.Generic.List<ReportMailMonth> Months)
+        public void Deconstruct(out ReportMailMode Mode, out Guid? DestinationId, out bool Allowed, out string Note, out List<ReportMailDestination> Destinations, out List<ReportMailMonth> Months)
         {
             Mode = this.Mode;
             DestinationId = this.DestinationId;

@@ -168,8 +168,8 @@ public static class ReportMailText {
             "smtp_sender" => "Your mail server refused the From address. Use a mailbox that is allowed to send mail through this server.",
             "smtp_other" => "Your mail server did not accept the message. Check the settings of the Email destination.",
 
-            "report_missing" => "The report files of that month are not on this computer any more and could not be built again.",
-            "report_unreadable" => "The report files could not be read just now (another program may be using them). PrinterPier tries again later.",
+            ReportMailKinds.ReportMissing => "The report files of that month are not on this computer any more and could not be built again.",
+            ReportMailKinds.ReportUnreadable => "The report files could not be read just now (another program may be using them). PrinterPier tries again later.",
 
             var k when k.StartsWith("smtp_", StringComparison.Ordinal) => $"Your mail server did not accept the message ({k}). Check the settings of the Email destination.",
 

@@ -17,7 +17,7 @@ namespace PrinterPier.Core.ReportMail;
 /// Two ways to send, chosen by ReportMail.Mode in the settings: the user's own SMTP server
 /// (IReportMailSender), or SOLMEVIO mailing it for him (IHostedReportMail).
 ///
-/// A report that fails is not lost. It is kept in state\ReportMail as one queue entry per month and
+/// A report that fails is not lost. It is kept in the month's mail.json under Reports as one queue entry per month and
 /// tried again: by the background pass, and at once when the user presses Send again. The grid shows
 /// the reason in plain words, never a raw exception.
 /// </summary>
@@ -217,7 +217,7 @@ public sealed class ReportMailer
             }
             // The ids are sorted so the order the service returns them in never changes the
             // fingerprint on its own.
-            var confirmed = recipients.Where(r => r.State == "Confirmed")
+            var confirmed = recipients.Where(r => r.State == SolmevioRecipient.Confirmed)
                 .Select(r => r.Id.ToString("N")).Order(StringComparer.Ordinal).ToList();
             // With nobody confirmed the id list is empty and the month reads failed with
             // no_recipients. The fingerprint "Solmevio|" differs from any list with a confirmed id,
@@ -465,7 +465,7 @@ public sealed class ReportMailer
             {
                 // This reason is not transient, so the destination fails at once instead of
                 // backing off.
-                kind = "report_missing";
+                kind = ReportMailKinds.ReportMissing;
                 return null;
             }
         }
@@ -479,7 +479,7 @@ public sealed class ReportMailer
         }
         catch (InvalidDataException) { kind = "attachment_too_large"; return null; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-        { kind = "report_unreadable"; transient = true; return null; }
+        { kind = ReportMailKinds.ReportUnreadable; transient = true; return null; }
     }
 
     /// <summary>Rebuilds the month's report files; a file error counts as not rebuilt.</summary>
@@ -507,8 +507,8 @@ public sealed class ReportMailer
         if (s.ReportMail.Mode == ReportMailMode.Solmevio ? _hosted is null : _sender is null)
             throw new ControlException(
                 s.ReportMail.Mode == ReportMailMode.Solmevio
-                    ? "Sending by SOLMEVIO is not available in this installation. Use your own mail server instead."
-                    : "Add an Email (SMTP) destination on the Notifications tab first: it holds your mail server, login and the people who get the report.");
+                    ? ReportMailText.SolmevioUnavailable
+                    : ReportMailText.NeedsDestination);
     }
 
     /// <summary>The report tab's Send button: one attempt at one month, right now, because the user
@@ -562,7 +562,7 @@ public sealed class ReportMailer
             return await TestHostedAsync(ct).ConfigureAwait(false);
         if (_sender is null)
             throw new ControlException(
-                "Add an Email (SMTP) destination on the Notifications tab first: it holds your mail server, login and the people who get the report.");
+                ReportMailText.NeedsDestination);
         var targets = await _sender.ListSmtpAsync(ct).ConfigureAwait(false);
         // An explicitly given destination is used even when it is disabled, so the user is told
         // its name below instead of getting another destination.
@@ -573,7 +573,7 @@ public sealed class ReportMailer
                  ?? targets.FirstOrDefault(t => t.Enabled));
         if (pick is null)
             throw new ControlException(targets.Count == 0
-                ? "Add an Email (SMTP) destination on the Notifications tab first: it holds your mail server, login and the people who get the report."
+                ? ReportMailText.NeedsDestination
                 : "That Email destination no longer exists.");
         if (!pick.Enabled)
             throw new ControlException(
@@ -599,9 +599,9 @@ public sealed class ReportMailer
     {
         if (_hosted is null)
             throw new ControlException(
-                "Sending by SOLMEVIO is not available in this installation. Use your own mail server instead.");
+                ReportMailText.SolmevioUnavailable);
         var recipients = await RecipientsAsync(true, ct).ConfigureAwait(false);
-        int? confirmed = recipients?.Count(r => r.State == "Confirmed");
+        int? confirmed = recipients?.Count(r => r.State == SolmevioRecipient.Confirmed);
         // Only a list that was read and has no confirmed recipient stops the test; an unreadable
         // list (null) lets it go ahead.
         if (confirmed == 0)
@@ -648,11 +648,11 @@ public sealed class ReportMailer
                 "The monthly meter report is part of the paid plans (and the 7-day trial): upgrade at https://www.vendor.example/products_services.");
         return _hosted
             ?? throw new ControlException(
-                "Sending by SOLMEVIO is not available in this installation. Use your own mail server instead.");
+                ReportMailText.SolmevioUnavailable);
     }
 
     /// <summary>SOLMEVIO's list, in the order SOLMEVIO returned it: the card shows it as it is.</summary>
-    private static List<SolmevioRecipient> Sorted(IReadOnlyList<SolmevioRecipient> items) => [.. items];
+    private static List<SolmevioRecipient> AsListed(IReadOnlyList<SolmevioRecipient> items) => [.. items];
 
     /// <summary>The Notifications tab's recipients card: SOLMEVIO's live list, which also refreshes the
     /// cache the queue uses, with an optional message to show above it.</summary>
@@ -663,7 +663,7 @@ public sealed class ReportMailer
         {
             var items = await hosted.ListAsync(ct).ConfigureAwait(false);
             lock (_lock) _recipientCache = (_clock(), items);
-            return new SolmevioRecipientList(Sorted(items), message, MaxRecipients);
+            return new SolmevioRecipientList(AsListed(items), message, MaxRecipients);
         }
         catch (SolmevioMailException ex)
         {
@@ -756,12 +756,12 @@ public sealed class ReportMailer
             ? "The monthly meter report is part of the paid plans (and the 7-day trial): upgrade at https://www.vendor.example/products_services."
             : s.ReportMail.Mode == ReportMailMode.Solmevio
                 ? (_hosted is null
-                    ? "Sending by SOLMEVIO is not available in this installation. Use your own mail server instead."
-                    : "SOLMEVIO sends the report for you, to the people you add below. SOLMEVIO first emails each of them a confirmation link; the report goes only to those who clicked it. The report is also always saved on this computer.")
+                    ? ReportMailText.SolmevioUnavailable
+                    : ReportMailText.SolmevioOn)
                 : s.ReportMail.Mode == ReportMailMode.Off
-                    ? "The report is not mailed. It is saved on this computer, and announced by notification."
+                    ? ReportMailText.Off
             : destinations.Count == 0
-                ? "Add an Email (SMTP) destination on the Notifications tab first: it holds your mail server, login and the people who get the report."
+                ? ReportMailText.NeedsDestination
                 : "";
         return new ReportMailInfo(s.ReportMail.Mode, s.ReportMail.DestinationId,
             plan.MonthlyReport, status, destinations, Months());
@@ -783,11 +783,11 @@ public sealed class ReportMailer
         var targets = state.Targets;
         // This tells a destination that ran out of tries apart from one refused for good, which
         // has fewer tries.
-        var yielded = targets.Any(t => t.Status == MailStatus.Failed && t.Attempts >= MaxAttempts);
+        var gaveUp = targets.Any(t => t.Status == MailStatus.Failed && t.Attempts >= MaxAttempts);
         // Tries shows the highest count of any one destination, not the sum.
         var tries = targets.Count == 0 ? 0 : targets.Max(t => t.Attempts);
         var solmevio = IsSolmevio(state);
-        var (status, next) = state.Status switch
+        var (status, reason) = state.Status switch
         {
             MailStatus.Sent => ("Sent", solmevio
                 ? "Sent by SOLMEVIO with the PDF and Excel files attached."
@@ -796,7 +796,7 @@ public sealed class ReportMailer
                 ("Pending", "Waiting to be sent."),
             MailStatus.Pending => ("Waiting", ReportMailText.Failure(state.Kind, solmevio) + " PrinterPier tries again by itself."),
             _ => ("Failed", ReportMailText.Failure(state.Kind, solmevio)
-                            + (yielded ? $" PrinterPier gave up after {MaxAttempts} tries." : "")
+                            + (gaveUp ? $" PrinterPier gave up after {MaxAttempts} tries." : "")
                             + " It is tried again when you change the settings"
                             + (solmevio ? ", when a recipient confirms," : "")
                             + " or press Send again."),
@@ -806,9 +806,9 @@ public sealed class ReportMailer
         {
             // Some destinations can have the report while others do not: the row says so.
             if (targets.Any(t => t.Status == MailStatus.Sent))
-                next = "Mailed to some destinations, not to all. " + next;
+                reason = "Mailed to some destinations, not to all. " + reason;
         }
-        return new ReportMailMonth(state.Month, MonthName(year, month), status, next,
+        return new ReportMailMonth(state.Month, MonthName(year, month), status, reason,
             tries, state.LastUtc, state.NextUtc, state.Kind);
     }
 

@@ -25,7 +25,7 @@ public static class SolmevioMailText
     /// Reads one failed call the way the screen is to hear it. Unknown error
     /// words are shown as SOLMEVIO sent them, when they are short enough.
     /// </summary>
-    public static SolmevioMailException ToException(TelteFen.NotificationCentral.Client.NotificationCentralException ex)
+    public static SolmevioMailException ToException(ncc.NotificationCentralException ex)
     {
         // Checked before the status code, so not_configured is reported as such whatever status
         // came with it.

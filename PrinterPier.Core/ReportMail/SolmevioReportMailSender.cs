@@ -12,7 +12,7 @@ namespace PrinterPier.Core.ReportMail;
 /// </summary>
 public sealed class SolmevioReportMailSender : IHostedReportMail
 {
-    private readonly ncc.NotificationCentralClient gt;
+    private readonly ncc.NotificationCentralClient _client;
 
     /// <summary>How many people SOLMEVIO accepts on one address (SOLMEVIO's own limit).</summary>
     public const int MaxRecipients = 20;
@@ -24,7 +24,7 @@ public sealed class SolmevioReportMailSender : IHostedReportMail
 
     public SolmevioReportMailSender(ncc.NotificationCentralClient client)
     {
-        gt = client;
+        _client = client;
     }
 
     /// <summary>
@@ -56,23 +56,23 @@ public sealed class SolmevioReportMailSender : IHostedReportMail
         var why = d.DisabledReason ?? "";
         // An enabled recipient is Confirmed whatever DisabledReason says.
         if (d.Enabled)
-            return new SolmevioRecipient(d.Id, d.TargetHint, "Confirmed", "Confirmed: gets the report.");
+            return new SolmevioRecipient(d.Id, d.TargetHint, SolmevioRecipient.Confirmed, "Confirmed: gets the report.");
 
         // Checked before "confirm", so a reason holding both words shows as Stopped. A null reason
         // counts as empty.
         if (why.Contains("unsubscribed", StringComparison.OrdinalIgnoreCase)
             || why.Contains("stopped", StringComparison.OrdinalIgnoreCase))
-            return new SolmevioRecipient(d.Id, d.TargetHint, "Stopped",
+            return new SolmevioRecipient(d.Id, d.TargetHint, SolmevioRecipient.Stopped,
                 "The person stopped these emails. Only they can turn them back on, with the link in the last email from SOLMEVIO.");
 
         if (why.Contains("confirm", StringComparison.OrdinalIgnoreCase))
-            return new SolmevioRecipient(d.Id, d.TargetHint, "Waiting",
+            return new SolmevioRecipient(d.Id, d.TargetHint, SolmevioRecipient.Waiting,
                 "Waiting for the recipient to confirm: they must click the link in the email SOLMEVIO sent.");
 
         // Only a reason of 1 to 120 characters is shown. A 130-character reason gives just
         // "Switched off."
         var detail = why.Length > 0 && why.Length <= 120 ? ": " + why : ".";
-        return new SolmevioRecipient(d.Id, d.TargetHint, "Off", "Switched off" + detail);
+        return new SolmevioRecipient(d.Id, d.TargetHint, SolmevioRecipient.Off, "Switched off" + detail);
     }
 
     // ---------------------------------------------------------------------
@@ -83,7 +83,7 @@ public sealed class SolmevioReportMailSender : IHostedReportMail
     {
         try
         {
-            var all = await gt.ListDestinationsAsync(cancellationToken: ct).ConfigureAwait(false);
+            var all = await _client.ListDestinationsAsync(cancellationToken: ct).ConfigureAwait(false);
             // Only email destinations are listed, with the kind matched case-insensitively. They
             // come oldest first, so rows keep their place between refreshes.
             return all.Where(d => string.Equals(d.Kind, "Email", StringComparison.OrdinalIgnoreCase))
@@ -110,7 +110,7 @@ public sealed class SolmevioReportMailSender : IHostedReportMail
 
         try
         {
-            var created = await gt.CreateDestinationAsync(new ncc.CreateDestinationRequest(
+            var created = await _client.CreateDestinationAsync(new ncc.CreateDestinationRequest(
                 Name: "",
                 DisplayName: RecipientName,
                 Kind: "Email",
@@ -133,7 +133,7 @@ public sealed class SolmevioReportMailSender : IHostedReportMail
     {
         try
         {
-            return await gt.DeleteDestinationAsync(id, cancellationToken: ct).ConfigureAwait(false);
+            return await _client.DeleteDestinationAsync(id, cancellationToken: ct).ConfigureAwait(false);
         }
         catch (ncc.NotificationCentralException e) { throw SolmevioMailText.ToException(e); }
     }
@@ -152,14 +152,14 @@ public sealed class SolmevioReportMailSender : IHostedReportMail
         {
             // A missing recipient throws SolmevioMailException. The catch below does not take it,
             // so it reaches the caller unchanged.
-            var info = await gt.GetDestinationAsync(id, cancellationToken: ct).ConfigureAwait(false)
+            var info = await _client.GetDestinationAsync(id, cancellationToken: ct).ConfigureAwait(false)
                 ?? throw new SolmevioMailException("not_found", "That recipient no longer exists. Refresh the list.");
 
             // Returns before the test call, so a confirmed person is never mailed from here.
             if (info.Enabled)
                 return "That person has already confirmed. There is nothing to send.";
 
-            var result = await gt.TestDestinationAsync(id, cancellationToken: ct).ConfigureAwait(false);
+            var result = await _client.TestDestinationAsync(id, cancellationToken: ct).ConfigureAwait(false);
             // Any outcome other than ConfirmationSent, in any letter case, is reported as not
             // sent.
             return string.Equals(result.Outcome, "ConfirmationSent", StringComparison.OrdinalIgnoreCase)
@@ -177,15 +177,15 @@ public sealed class SolmevioReportMailSender : IHostedReportMail
     /// Sends now to the recipients SOLMEVIO has confirmed for this key.
     /// </summary>
     public Task<ncm.MailResult> SendAsync(ncm.MailRequest request, CancellationToken ct)
-        => gt.SendMailAsync(request, cancellationToken: ct);
+        => _client.SendMailAsync(request, cancellationToken: ct);
 
     /// <summary>About a kilobyte of text in a .txt file, for a test mail.</summary>
     public static ncm.NotificationAttachment TestAttachment()
     {
         var bulk = new System.Text.StringBuilder(
             "PrinterPier test attachment\r\n\r\nIf you can open this file, attachments sent by SOLMEVIO reach this mailbox.\r\n");
-        // The header is 107 characters and each line adds 36, so 25 lines give 1007 characters,
-        // and as ASCII 1007 bytes.
+        // The header is 108 characters and each line adds 36, so 25 lines give 1008 characters,
+        // and as ASCII 1008 bytes.
         while (bulk.Length < 1000)
             bulk.Append("PrinterPier meter report test line. ");
         return ncm.NotificationAttachment.Create("PrinterPier-test.txt",

@@ -38,7 +38,7 @@ public sealed record MeterRow(
 /// </summary>
 public sealed class MeterReport
 {
-    /// <summary>Period label, for example "Maggio 2026".</summary>
+    /// <summary>The report title from the settings; empty for none.</summary>
     public string Title { get; init; } = "";
 
     /// <summary>Calendar year of the period the report covers.</summary>

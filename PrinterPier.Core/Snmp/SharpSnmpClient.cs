@@ -68,7 +68,7 @@ public sealed class SharpSnmpClient : ISnmpClient
                     {
                         result.AddRange(await RequestAsync(session, new[] { oid }, Mode.Get, cancellationToken).ConfigureAwait(false));
                     }
-                    catch (SnmpRefusedException ex1) when (!ex1.Auth)
+                    catch (SnmpRefusedException refused) when (!refused.Auth)
                     {
                         // One entry per OID keeps the results in request order, with the refused
                         // OIDs as Missing in their places.
@@ -393,9 +393,9 @@ public sealed class SharpSnmpClient : ISnmpClient
             text = "";
         }
         // Control characters other than \t \n \r, or an undecodable sequence, make the value binary.
-        var text_ok = text.Length > 0 && text.All(c => !char.IsControl(c) || c is '\t' or '\n' or '\r') && !text.Contains('\uFFFD');
+        var isText = text.Length > 0 && text.All(c => !char.IsControl(c) || c is '\t' or '\n' or '\r') && !text.Contains('\uFFFD');
         // The raw octets are stored whatever the text check decides.
-        return new SnmpValue(oid, SnmpValueKind.OctetString, 0, text_ok ? text : "", raw);
+        return new SnmpValue(oid, SnmpValueKind.OctetString, 0, isText ? text : "", raw);
     }
 
     private static SnmpValue Convert(Variable v)

@@ -55,6 +55,6 @@ public sealed record SnmpEndpoint(
         return (address, 161);
     }
 
-    /// <summary>Valore per i log: host:porta (credenziale).</summary>
+    /// <summary>Log text: host:port (credential).</summary>
     public override string ToString() => $"{Host}:{Port} ({Credential})";
 }
