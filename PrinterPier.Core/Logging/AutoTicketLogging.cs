@@ -7,7 +7,7 @@ using Serilog.Sinks.AutoTicket;
 namespace PrinterPier.Core.Logging;
 
 /// <summary>
-/// Opt-in crash reporting to auto.ticket.
+/// Crash reporting to auto.ticket, added whenever the build holds a valid ingest key.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -64,7 +64,7 @@ public static class AutoTicketLogging
         catch (Exception ex)
         {
             // The logging setup path must never take the host down.
-            Report(ex);
+            WriteSetupFailure(ex);
         }
 
         return configuration;
@@ -90,16 +90,16 @@ public static class AutoTicketLogging
 
         try
         {
-            var trimmed = ResolveKey(embeddedKey, environmentKey);
+            var key = ResolveKey(embeddedKey, environmentKey);
             // Neither key passed Normalize: no sink is added, and normal logging still works.
-            if (trimmed is null)
+            if (key is null)
             {
                 return configuration;
             }
 
             // With the minimum level at Error, only Error and Fatal events reach this sink.
             configuration.WriteTo.AutoTicket(
-                key: trimmed,
+                key: key,
                 configure: options =>
                 {
                     options.AppName = appName;
@@ -120,7 +120,7 @@ public static class AutoTicketLogging
         catch (Exception ex)
         {
             added = false;
-            Report(ex);
+            WriteSetupFailure(ex);
         }
 
         return configuration;
@@ -186,7 +186,7 @@ public static class AutoTicketLogging
     /// Keeps a bad key from producing an unhandled crash report about itself.
     /// <see cref="SelfLog"/> writes only when the host has enabled it.
     /// </summary>
-    private static void Report(Exception ex)
+    private static void WriteSetupFailure(Exception ex)
     {
         try
         {
