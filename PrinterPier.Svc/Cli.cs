@@ -135,7 +135,7 @@ public static class Cli
             // Counters the printer did not report are shown as "-". TotalOnly printers have no
             // black/color split.
             o.WriteLine($"  {p.Name} [{p.Address}] {p.Status}; {p.Model}; pages {p.Meter.Total?.ToString() ?? "-"} (" +
-                        (p.Meter.TotalOnly ? "total only, black/color not available" : $"black {p.Meter.Black?.ToString() ?? "-"}, color {p.Meter.Color?.ToString() ?? "-"}") + ")");
+                        (p.Meter.TotalOnly ? MeterReading.TotalOnlyText : $"black {p.Meter.Black?.ToString() ?? "-"}, color {p.Meter.Color?.ToString() ?? "-"}") + ")");
             // Only ink and toner kinds are listed. Other supplies are
             // left out.
             foreach (var supply in p.Supplies.Where(x => x.Kind is SupplyKind.Toner or SupplyKind.Ink))
@@ -148,7 +148,7 @@ public static class Cli
         if (status.LastReportMonth is not null)
             o.WriteLine("Last report: " + status.LastReportMonth + " in " + status.LastReportFolder);
         o.WriteLine("Report mail: " + status.ReportMailMode);
-        // Only the first three months of the report mail history are shown.
+        // Only the three most recent months of the report mail history are shown (the list is newest first).
         foreach (var month in status.ReportMailMonths.Take(3))
             o.WriteLine($"  {month.MonthName}: {month.Status}. {month.Reason}");
         o.WriteLine("Scan: " + (status.Discovery.Running ? $"running {status.Discovery.Done}/{status.Discovery.Total}" : status.Discovery.Message ?? "none yet"));
@@ -258,8 +258,8 @@ public static class Cli
                 o.WriteLine("Removed.");
                 return 0;
             case "list":
-                var list = await client.CallAsync<Settings>("settings.get");
-                foreach (var p in list?.Printers ?? [])
+                var current = await client.CallAsync<Settings>("settings.get");
+                foreach (var p in current?.Printers ?? [])
                     o.WriteLine($"{p.Address}  {p.DisplayName}  profile {p.ProfileName}  {(p.Enabled ? "on" : "off")}");
                 return 0;
             case "poll":
@@ -357,7 +357,7 @@ public static class Cli
                 if (parsed is null) { o.WriteLine("Usage: report mail set --mode off|own|solmevio [--destination ID|NAME|all]"); return 1; }
                 // The destination is resolved before anything is saved. An unknown name or id
                 // stops here, and the mode is left unchanged.
-                var destination = await TakesReportAsync(args, client, o);
+                var destination = await ResolveDestinationAsync(args, client, o);
                 if (!destination.ok) return 1;
                 var saved = await client.CallAsync<ReportMailInfo>("reportmail.set", new ReportMailSet(parsed.Value, destination.id));
                 o.WriteLine($"Saved. Report mail: {saved!.Mode}.");
@@ -382,7 +382,7 @@ public static class Cli
                 bool solmevio = args.Any(a => a.Equals("--solmevio", StringComparison.OrdinalIgnoreCase));
                 // `--solmevio` skips the destination lookup and sends a null id, so any
                 // `--destination` given alongside it is ignored.
-                var destination = solmevio ? (ok: true, id: (Guid?)null) : await TakesReportAsync(args, client, o);
+                var destination = solmevio ? (ok: true, id: null) : await ResolveDestinationAsync(args, client, o);
                 if (!destination.ok) return 1;
                 var result = await client.CallAsync<ReportMailTestResult>("reportmail.test", new ReportMailTestRequest(destination.id, solmevio));
                 o.WriteLine(result!.Message);
@@ -401,9 +401,8 @@ public static class Cli
             case "recipients":
             {
                 // `report mail recipients` alone lists them.
-                var sub = args.Length > 3 ? args[3].ToLowerInvariant() : "list";
                 SolmevioRecipientList? r;
-                switch (sub)
+                switch (args.Length > 3 ? args[3].ToLowerInvariant() : "list")
                 {
                     case "list":
                         r = await client.CallAsync<SolmevioRecipientList>("reportmail.recipients");
@@ -413,11 +412,11 @@ public static class Cli
                         break;
                     // A non-Guid ID falls through to the usage text instead of reaching the
                     // service. The same applies to resend.
-                    case "remove" when args.Length >= 5 && Guid.TryParse(args[4], out var rid):
-                        r = await client.CallAsync<SolmevioRecipientList>("reportmail.recipient.remove", new IdArg(rid));
+                    case "remove" when args.Length >= 5 && Guid.TryParse(args[4], out var recipientId):
+                        r = await client.CallAsync<SolmevioRecipientList>("reportmail.recipient.remove", new IdArg(recipientId));
                         break;
-                    case "resend" when args.Length >= 5 && Guid.TryParse(args[4], out var eid):
-                        r = await client.CallAsync<SolmevioRecipientList>("reportmail.recipient.resend", new IdArg(eid));
+                    case "resend" when args.Length >= 5 && Guid.TryParse(args[4], out var recipientId):
+                        r = await client.CallAsync<SolmevioRecipientList>("reportmail.recipient.resend", new IdArg(recipientId));
                         break;
                     default:
                         o.WriteLine("Usage: report mail recipients list | add ADDRESS | remove ID | resend ID");
@@ -448,7 +447,7 @@ public static class Cli
     /// <summary>Which destination takes the report mail: none named (or
     /// `--destination all`) means every one; otherwise the destination with
     /// that id or name, looked up in the service's list.</summary>
-    private static async Task<(bool ok, Guid? id)> TakesReportAsync(string[] args, ControlClient client, TextWriter o)
+    private static async Task<(bool ok, Guid? id)> ResolveDestinationAsync(string[] args, ControlClient client, TextWriter o)
     {
         string? named = OptionValue(args, "--destination");
         // No `--destination`, or `--destination all`, gives a null id, meaning every destination.
@@ -462,7 +461,7 @@ public static class Cli
         if (destination is null)
         {
             o.WriteLine($"No Email (SMTP) destination with that name or id. " +
-                        $"{(info.Destinations.Count == 0 ? "Add an Email (SMTP) destination on the Notifications tab first: it holds your mail server, login and the people who get the report." : "Known: " + string.Join(", ", info.Destinations.Select(d => d.Name)))}");
+                        $"{(info.Destinations.Count == 0 ? ReportMailText.NeedsDestination : "Known: " + string.Join(", ", info.Destinations.Select(d => d.Name)))}");
             return (false, null);
         }
         return (true, destination.Id);

@@ -27,7 +27,7 @@ internal sealed class PrinterService : BackgroundService
 				version, AppLicense.StatusText());
 			AppLicenseGate gate = new AppLicenseGate();
 			PollEngine engine = new PollEngine(
-				DataFolders.Default, (ISnmpClient)new SharpSnmpClient(),
+				DataFolders.Default, new SharpSnmpClient(),
 				_notifications, gate, version, null, null, null,
 				new LocalReportMailSender(_notifications),
 				SolmevioReportMailSender.Create());
