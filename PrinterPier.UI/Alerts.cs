@@ -77,8 +77,7 @@ internal static class NotifRules
 
     public static string HealthText(DestinationInfo d)
     {
-        var h = HealthOf(d);
-        return h switch
+        return HealthOf(d) switch
         {
             Health.Working => "Working, last sent " + Ui.Ago(d.LastSuccessUtc!.Value),
             Health.Waiting => "Waiting: nothing has been sent yet. Press Test to check it.",

@@ -8,7 +8,7 @@ using SOLMEVIO.Tools.WinFormsKit;
 namespace PrinterPier.UI;
 
 /// <summary>Adds or edits one destination. The events are chosen from the
-/// printer's own list.</summary>
+/// catalog's printer events.</summary>
 internal sealed class DestinationDialog : DialogBase
 {
     private readonly UiContext _ctx;
@@ -219,8 +219,9 @@ internal sealed class DestinationDialog : DialogBase
         var pass = _password.Text;
         var keepSaved = false;
         // Editing a destination must not demand the password again: the
-        // editor never held it, the worker keeps it, and the service
-        // carries the old one over when the option is this exact value.
+        // editor never held it, and the service carries the saved one over
+        // when the password is null. The stand-in value below only gets past
+        // TryCreate and is replaced with null before sending.
         if (user.Length > 0 && pass.Length == 0)
         {
             // The comparison is ordinal. Any change to the user name, even of letter case, asks

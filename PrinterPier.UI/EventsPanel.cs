@@ -4,7 +4,7 @@ using SOLMEVIO.Tools.WinFormsKit;
 namespace PrinterPier.UI;
 
 /// <summary>
-/// The Events tab: the catalog grouped by category, with a severity pill, a description
+/// The Events panel of the Notifications tab: the catalog grouped by category, with a severity pill, a description
 /// and a button that sends a sample of each event.
 /// </summary>
 internal sealed class EventsPanel : UserControl
@@ -78,7 +78,7 @@ internal sealed class EventsPanel : UserControl
         _grid.SuspendLayout();
         // The ToList snapshot lets controls be removed while looping. Each removed control is
         // disposed here because removing it from the grid does not.
-        foreach (Control? c in _grid.Controls.Cast<Control>().ToList())
+        foreach (var c in _grid.Controls.Cast<Control>().ToList())
         {
             _grid.Controls.Remove(c);
             c.Dispose();

@@ -1,9 +1,8 @@
 namespace PrinterPier.UI;
 
 /// <summary>
-/// A printer's state as PrinterPier shows it, despite the many words Windows can use for
-/// the same thing, and the colour each reads as at a glance and at a glance from across
-/// the room.
+/// A notification destination's health as the Destinations list shows it, and the colour
+/// each reads as at a glance.
 /// </summary>
 internal enum Health
 {

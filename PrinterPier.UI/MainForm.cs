@@ -88,14 +88,14 @@ internal sealed class MainForm : Form
         Controls.Add(root);
 
         BuildTray();
-        _showEvent = Program.CreateShowEvent(editMode ? "Local\\PrinterPier_UI_Show_Edit" : "Local\\PrinterPier_UI_Show");
+        _showEvent = Program.CreateShowEvent(editMode ? Program.ShowEventName + "_Edit" : Program.ShowEventName);
         if (_showEvent is not null)
             _showWait = ThreadPool.RegisterWaitForSingleObject(_showEvent, (_, _) =>
             {
                 // Runs on a thread-pool thread; BeginInvoke moves ShowWindow onto the UI thread.
                 try { if (IsHandleCreated) BeginInvoke(new Action(ShowWindow)); }
                 catch (InvalidOperationException) { /* window closed; its tray host is gone too */ }
-            }, null, -1, false);
+            }, null, Timeout.Infinite, false);
 
         _refresh.Tick += async (_, _) => await RefreshAsync();
         _refresh.Start();
@@ -297,9 +297,8 @@ internal sealed class MainForm : Form
     {
         try
         {
-            UpdateNoticeModel model = _updateModel;
             UpdateCheckResult result = await _updateModel.CheckAsync();
-            ShowNotices(model.NoticesFor(result));
+            ShowNotices(_updateModel.NoticesFor(result));
         }
         catch (OperationCanceledException) { /* shutting down */ }
     }
@@ -312,7 +311,7 @@ internal sealed class MainForm : Form
             // Rows wrap within the client width less a margin, never below 300 px; at 1100 px wide
             // a row caps at 1070 px and its label at 1060 px.
             FlowLayoutPanel row = new() { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, MaximumSize = new Size(Math.Max(300, ClientSize.Width - 30), 0) };
-            LinkLabel text = new()
+            LinkLabel link = new()
             {
                 Text = n.Text,
                 AutoSize = true,
@@ -320,10 +319,10 @@ internal sealed class MainForm : Form
             };
             // A new LinkLabel treats its whole text as one link; clearing first leaves only the
             // ranges found in the notice text clickable.
-            text.Links.Clear();
-            foreach ((int start, int length, string url) in UpdateNoticeModel.LinksIn(n.Text)) text.Links.Add(start, length, url);
-            text.LinkClicked += (_, e) => Ui.OpenUrl(e.Link?.LinkData as string);
-            row.Controls.Add(text);
+            link.Links.Clear();
+            foreach ((int start, int length, string url) in UpdateNoticeModel.LinksIn(n.Text)) link.Links.Add(start, length, url);
+            link.LinkClicked += (_, e) => Ui.OpenUrl(e.Link?.LinkData as string);
+            row.Controls.Add(link);
             if (n.Kind == UpdateNoticeKind.NewVersion)
             {
                 if (n.ReleaseNotesUrl is not null) AddButton("Release notes", () => Ui.OpenUrl(n.ReleaseNotesUrl));

@@ -67,7 +67,7 @@ internal readonly struct TrimEntriesOption
 
 internal readonly record struct TrimmedSplit(StringSplitOptions Options);
 
-/// <summary>What the .NET WinForms template generates: visual styles and GDI+ text.</summary>
+/// <summary>What the .NET WinForms template generates: visual styles and GDI (TextRenderer) text.</summary>
 internal static class ApplicationConfiguration
 {
     public static void Initialize()

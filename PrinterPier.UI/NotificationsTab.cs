@@ -374,7 +374,7 @@ internal sealed class NotificationsTab : TabBase
                                              _lastTimeZone.Length > 0 ? _lastTimeZone : null);
         // Dirty is cleared only when the save succeeds, so after a failure a later load still
         // leaves the user's times alone.
-        if (await Ctx.RunAsync(this, () => Ctx.Client.CallAsync("notif.quiet.set", (object?)setting), null,
+        if (await Ctx.RunAsync(this, () => Ctx.Client.CallAsync("notif.quiet.set", setting), null,
                                 _quietOn.Checked ? "Quiet hours saved." : "Quiet hours are off."))
         {
             _quietDirty = false;

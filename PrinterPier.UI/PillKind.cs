@@ -1,4 +1,4 @@
 namespace PrinterPier.UI;
 
-/// <summary>Pill wording, kept in one place so the queue, the graph and the detail line agree.</summary>
+/// <summary>The colour kinds a pill, a list cell or a banner can take.</summary>
 internal enum PillKind { Ok, Warn, Bad, Info, Muted }

@@ -84,7 +84,7 @@ internal sealed class PrintersTab : TabBase
         var lines = Ctx.Status?.Printers ?? [];
         // The threshold is part of the signature because it changes the Supplies colour even when
         // the status JSON does not, and the list is rebuilt only when this signature differs.
-        var sig = (Ctx.Settings?.TonerLowPercent ?? 10) + "|" + JsonSerializer.Serialize(lines, PrinterPier.Core.Control.ControlJson.Options);
+        var sig = (Ctx.Settings?.TonerLowPercent ?? 10) + "|" + JsonSerializer.Serialize(lines, ControlJson.Options);
         if (sig != _listSig)
         {
             _listSig = sig;
@@ -204,7 +204,7 @@ internal sealed class PrintersTab : TabBase
         if (p is not null) p = Ctx.Status?.Printers.FirstOrDefault(x => x.Id == p.Id) ?? p;
         // With nothing selected the signature is "none", so the hint is built once and not rebuilt
         // on every state change.
-        var sig = p is null ? "none" : ThresholdFor(p.Id) + JsonSerializer.Serialize(p, PrinterPier.Core.Control.ControlJson.Options);
+        var sig = p is null ? "none" : ThresholdFor(p.Id) + JsonSerializer.Serialize(p, ControlJson.Options);
         if (!force && sig == _detailSig) return;
         _detailSig = sig;
         _detail.SuspendLayout();
@@ -232,51 +232,51 @@ internal sealed class PrintersTab : TabBase
         t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         t.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-        H(p.Name + (p.Address != p.Name ? " (" + p.Address + ")" : ""));
-        R("Status", p.Status, p.Reachable ? TextRole.Ok : p.Enabled ? TextRole.Error : TextRole.Small);
+        AddHeading(p.Name + (p.Address != p.Name ? " (" + p.Address + ")" : ""));
+        AddRow("Status", p.Status, p.Reachable ? TextRole.Ok : p.Enabled ? TextRole.Error : TextRole.Small);
         // The last problem is shown only while the printer is unreachable.
-        if (!string.IsNullOrWhiteSpace(p.Error) && !p.Reachable) R("Last problem", p.Error, TextRole.Warning);
-        if (p.Model.Length > 0) R("Model", p.Model);
-        if (p.Serial.Length > 0) R("Serial number", p.Serial);
-        if (p.Location.Length > 0) R("Location", p.Location);
-        R("Last read", p.LastPollUtc is { } polled ? Ui.LocalSeconds(polled) + " (" + Ui.Ago(polled) + ")" : "not read yet");
+        if (!string.IsNullOrWhiteSpace(p.Error) && !p.Reachable) AddRow("Last problem", p.Error, TextRole.Warning);
+        if (p.Model.Length > 0) AddRow("Model", p.Model);
+        if (p.Serial.Length > 0) AddRow("Serial number", p.Serial);
+        if (p.Location.Length > 0) AddRow("Location", p.Location);
+        AddRow("Last read", p.LastPollUtc is { } polled ? Ui.LocalSeconds(polled) + " (" + Ui.Ago(polled) + ")" : "not read yet");
         // This is shown only when the last answer differs from the last poll, that is, the latest
         // poll got no answer.
-        if (p.LastOkUtc is { } ok && p.LastOkUtc != p.LastPollUtc) R("Last answered", Ui.LocalSeconds(ok) + " (" + Ui.Ago(ok) + ")");
-        foreach (var a in p.OpenAlerts) R("Open alert", a, TextRole.Error);
+        if (p.LastOkUtc is { } ok && p.LastOkUtc != p.LastPollUtc) AddRow("Last answered", Ui.LocalSeconds(ok) + " (" + Ui.Ago(ok) + ")");
+        foreach (var a in p.OpenAlerts) AddRow("Open alert", a, TextRole.Error);
 
         var threshold = ThresholdFor(p.Id);
-        H("Supplies");
-        if (p.Supplies.Count == 0) R("", "The printer has not reported any supplies (yet).", TextRole.Small);
+        AddHeading("Supplies");
+        if (p.Supplies.Count == 0) AddRow("", "The printer has not reported any supplies (yet).", TextRole.Small);
         foreach (var s in p.Supplies)
         {
-            var kind = SupplyRules.Classify(s, threshold);
+            var level = SupplyRules.Classify(s, threshold);
             var name = s.Description.Length > 0 ? s.Description : s.Key;
             // For waste toner the percent is how full it is, not what is left; for other supplies
             // IsEmpty wins over any reported percent.
             var text = s.Kind == SupplyKind.Waste ? (s.Percent is { } used ? used + "% full" : "level not reported")
                 : !s.IsEmpty && s.Percent is { } left ? left + "%"
                 : s.IsEmpty ? "empty" : "level not reported";
-            AddBar(t, name, s.Percent, kind, text);
+            AddBar(t, name, s.Percent, level, text);
         }
-        H("Paper trays");
-        if (p.Trays.Count == 0) R("", "The printer has not reported any trays.", TextRole.Small);
+        AddHeading("Paper trays");
+        if (p.Trays.Count == 0) AddRow("", "The printer has not reported any trays.", TextRole.Small);
         foreach (var tr in p.Trays) AddBar(t, tr.Name, tr.Percent, SupplyRules.Classify(tr), tr.StateText);
-        H("Page counters");
+        AddHeading("Page counters");
         var m = p.Meter;
-        R("Total", Ui.Count(m.Total));
-        if (m.TotalOnly) R("Black / color", "not available: this printer reports a total only", TextRole.Small);
+        AddRow("Total", Ui.Count(m.Total));
+        if (m.TotalOnly) AddRow("Black / color", "not available: this printer reports a total only", TextRole.Small);
         else
         {
-            R("Black", Ui.Count(m.Black));
-            R("Color", Ui.Count(m.Color));
+            AddRow("Black", Ui.Count(m.Black));
+            AddRow("Color", Ui.Count(m.Color));
         }
-        R("Taken from", m.Source.Length > 0 ? m.Source : "not available from this printer (set a counter OID under Edit > Advanced)", TextRole.Small);
+        AddRow("Taken from", m.Source.Length > 0 ? m.Source : "not available from this printer (set a counter OID under Edit > Advanced)", TextRole.Small);
         return t;
 
-        void H(string text) { var h = Ui.Heading(text); t.Controls.Add(h); t.SetColumnSpan(h, 3); }
+        void AddHeading(string text) { var h = Ui.Heading(text); t.Controls.Add(h); t.SetColumnSpan(h, 3); }
 
-        void R(string label, string value, TextRole? role = null)
+        void AddRow(string label, string value, TextRole? role = null)
         {
             t.Controls.Add(new Label { Text = label, AutoSize = true, Margin = new Padding(0, 2, 12, 2) });
             var v = new WrapLabel { Text = value, Margin = new Padding(0, 2, 0, 2), Reserve = 140 };

@@ -81,12 +81,12 @@ namespace PrinterPier.UI
         {
             // Every action, Test included, needs CanChange, not only the ones that modify
             // profiles.
-            var hasLicence = Ctx.CanChange;
+            var can = Ctx.CanChange;
             var sel = Selected() is not null;
-            Ui.SetAllowed(_add, hasLicence);
-            Ui.SetAllowed(_edit, hasLicence && sel);
-            Ui.SetAllowed(_delete, hasLicence && sel);
-            Ui.SetAllowed(_test, hasLicence && sel);
+            Ui.SetAllowed(_add, can);
+            Ui.SetAllowed(_edit, can && sel);
+            Ui.SetAllowed(_delete, can && sel);
+            Ui.SetAllowed(_test, can && sel);
         }
 
         private async Task LoadAsync(string? select = null)
@@ -102,7 +102,7 @@ namespace PrinterPier.UI
             {
                 UiContext.LogFailure(ex, "profile.list");
                 Ctx.Say(ex is ControlException ? ex.Message
-                    : "The PrinterPier service did not answer (it may be restarting or stopped). Wait a few seconds and try again; if it keeps happening, start the \"PrinterPier\" service in Windows Services.");
+                    : UiContext.ServiceProblemText);
                 return;
             }
             // Captured before the list is cleared, because clearing drops the selection. A name
@@ -115,7 +115,7 @@ namespace PrinterPier.UI
             foreach (var p in _profiles)
             {
                 var v3 = p.Profile.Version == SnmpVersion.V3;
-                // Turning off item style lets the "Secret saved" cell carry its own Good/Warn
+                // Turning off item style lets the "Secret saved" cell carry its own Ok/Warn
                 // pill.
                 var item = new ListViewItem(p.Profile.Name) { Tag = p, UseItemStyleForSubItems = false };
                 Ui.Sub(item, p.Profile.Version switch { SnmpVersion.V1 => "v1", SnmpVersion.V3 => "v3", _ => "v2c" });

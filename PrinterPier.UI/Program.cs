@@ -76,10 +76,10 @@ namespace PrinterPier.UI
         {
             // Flags match case-insensitively. --edit uses its own mutex and show event, so it can
             // run beside the normal window.
-            var editProfile = Array.Exists(args, a => string.Equals(a, "--edit", StringComparison.OrdinalIgnoreCase));
+            var editMode = Array.Exists(args, a => string.Equals(a, "--edit", StringComparison.OrdinalIgnoreCase));
             var startHidden = Array.Exists(args, a => string.Equals(a, "--tray", StringComparison.OrdinalIgnoreCase));
-            var showName = editProfile ? ShowEventName + "_Edit" : ShowEventName;
-            using var instance = CreateMutex(editProfile ? @"Local\PrinterPier_UI_Edit" : @"Local\PrinterPier_UI", out var createdNew);
+            var showName = editMode ? ShowEventName + "_Edit" : ShowEventName;
+            using var instance = CreateMutex(editMode ? @"Local\PrinterPier_UI_Edit" : @"Local\PrinterPier_UI", out var createdNew);
             // A null mutex (access denied) is treated like an already-open instance: this launch
             // only signals and exits.
             if (instance is null || !createdNew)
@@ -128,7 +128,7 @@ namespace PrinterPier.UI
                 SOLMEVIO.Tools.WinFormsKit.ThemeChoice.Main);
 
             PrinterPier.Core.Licensing.AppLicense.Initialize();
-            Application.Run(new MainForm(editProfile, startHidden));
+            Application.Run(new MainForm(editMode, startHidden));
             Log.CloseAndFlush();
             return 0;
         }

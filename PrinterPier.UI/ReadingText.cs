@@ -3,7 +3,7 @@ using PrinterPier.Core.Printers;
 
 namespace PrinterPier.UI
 {
-    /// <summary>Renders a printer reading as the plain text the program and the tray icon both show.</summary>
+    /// <summary>Renders a printer reading as the plain text the Test result boxes show.</summary>
     internal static class ReadingText
     {
         public static string Describe(PrinterReading r)
@@ -56,9 +56,9 @@ namespace PrinterPier.UI
 
             // Only alerts whose Matters is set are counted. The count covers all of them, but only
             // the first three texts are listed, e.g. "5 alert(s)" followed by 3 texts.
-            var alerts = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(r.Alerts, a => a.Matters));
+            var alerts = r.Alerts.Where(a => a.Matters).ToList();
             if (alerts.Count > 0)
-                sb.AppendLine($"The printer itself reports {alerts.Count} alert(s): " + string.Join("; ", System.Linq.Enumerable.Select(System.Linq.Enumerable.Take(alerts, 3), a => a.Text)));
+                sb.AppendLine($"The printer itself reports {alerts.Count} alert(s): " + string.Join("; ", alerts.Take(3).Select(a => a.Text)));
 
             // TrimEnd drops the newline left by the last AppendLine.
             return sb.ToString().TrimEnd();

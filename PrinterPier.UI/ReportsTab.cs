@@ -326,9 +326,8 @@ internal sealed class ReportsTab : TabBase
         _destRow.Visible = _ownHelp.Visible = mode == ReportMailMode.OwnSmtp;
         _recipList.Visible = _recipBar.Visible = hosted;
         var selected = SelectedRecipient();
-        // At most 20 recipients can be added.
-        Ui.SetAllowed(_recipAdd, can && hosted && _recipients.Count < 20);
-        Ui.SetAllowed(_recipResend, can && hosted && selected is { State: "Waiting" });
+        Ui.SetAllowed(_recipAdd, can && hosted && _recipients.Count < SolmevioReportMailSender.MaxRecipients);
+        Ui.SetAllowed(_recipResend, can && hosted && selected is { State: SolmevioRecipient.Waiting });
         Ui.SetAllowed(_recipRemove, can && hosted && selected is not null);
         Ui.SetAllowed(_recipRefresh, Ctx.ServiceAlive && hosted);
         // The note shows, in this order: a message from the service, the selected recipient's
@@ -357,9 +356,9 @@ internal sealed class ReportsTab : TabBase
             : mode == ReportMailMode.Solmevio
                 ? "SOLMEVIO sends the report for you, to the people you add below. SOLMEVIO first emails each of them a confirmation link; the report goes only to those who clicked it. The report is also always saved on this computer. Press \"Send test mail\" to check that it reaches the people below."
             : mode != ReportMailMode.OwnSmtp
-                ? "The report is not mailed. It is saved on this computer, and announced by notification."
+                ? ReportMailText.Off
             : noDestinations
-                ? "Add an Email (SMTP) destination on the Notifications tab first: it holds your mail server, login and the people who get the report."
+                ? ReportMailText.NeedsDestination
             : noneTakesIt
                 ? "None of your Email destinations is set to take the monthly report. Pick one in the list above, or edit a destination on the Notifications tab and tick \"Also send the monthly report\"."
                 : "The report is mailed as soon as it is built on the 1st, and PrinterPier tries again by itself if your mail server is not reachable. Press \"Send test mail\" first to check the login and that attachments get through.";
@@ -457,8 +456,8 @@ internal sealed class ReportsTab : TabBase
         try
         {
             var list = await Ctx.Client.CallAsync<SolmevioRecipientList>("reportmail.recipients");
-            // A null reply is shown as an empty list with the limit of 20.
-            ShowRecipients(list ?? new SolmevioRecipientList([], "", 20));
+            // A null reply is shown as an empty list with the limit.
+            ShowRecipients(list ?? new SolmevioRecipientList([], "", SolmevioReportMailSender.MaxRecipients));
             if (explicitRefresh) { Ctx.Say("The list of recipients was refreshed."); }
         }
         catch (ControlException ex) { _recipLoaded = true; _recipMessage = ex.Message; ApplyMailState(); }

@@ -41,11 +41,10 @@ internal sealed class UiContext
         Plan = SafeCurrentPlan();
     }
 
-    /// <summary>False in a client edition: the window still opens so the user can look at
-    /// the printers, but tabs that would change anything are disabled and say why.</summary>
+    /// <summary>True in the window started with --edit (the administrator window).</summary>
     public bool EditMode { get; }
 
-    /// <summary>True once this process is allowed to change the print system.</summary>
+    /// <summary>True when this process runs with administrator rights (checked once, at start).</summary>
     public bool CanEdit { get; }
 
     public ServiceStatus? Status { get; private set; }
@@ -64,8 +63,7 @@ internal sealed class UiContext
     /// <summary>Raised after a fresh snapshot is applied.</summary>
     public event Action? StateChanged;
 
-    /// <summary>Switches the window to one of its tabs by name. Null in a client edition,
-    /// which has no management tab to switch to.</summary>
+    /// <summary>Switches the window to one of its tabs by name.</summary>
     public Action<string>? ShowTab { get; set; }
 
     public void SetStatus(ServiceStatus? status)
@@ -86,7 +84,7 @@ internal sealed class UiContext
 
     /// <summary>
     /// Re-reads what this machine is allowed from the licence the user has entered, for
-    /// the queue pill and the single-printer apply button while the service is not running.
+    /// the header and the tabs' plan notes while the service is not running.
     /// A no-op once the service is up: its own word is the right one then and the next
     /// snapshot already carries it.
     /// </summary>

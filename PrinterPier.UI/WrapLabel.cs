@@ -18,7 +18,7 @@ internal class WrapLabel : Label
         var width = (host?.ClientSize.Width ?? 600) - (host?.Padding.Horizontal ?? 0) - Margin.Horizontal - Reserve - 24;
         if (MaximumSize.Width > 0) width = Math.Min(width, MaximumSize.Width);
         width = Math.Max(120, width);
-        var text = TextRenderer.MeasureText(Text.Length == 0 ? " " : Text, Font, new Size(width, 0), TextFormatFlags.WordBreak);
-        return new Size(Math.Min(width, text.Width) + Padding.Horizontal, text.Height + Padding.Vertical);
+        var measured = TextRenderer.MeasureText(Text.Length == 0 ? " " : Text, Font, new Size(width, 0), TextFormatFlags.WordBreak);
+        return new Size(Math.Min(width, measured.Width) + Padding.Horizontal, measured.Height + Padding.Vertical);
     }
 }
