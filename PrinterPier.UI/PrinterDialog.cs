@@ -61,10 +61,10 @@ internal sealed class PrinterDialog : DialogBase
         Ui.Row(Grid, "&Name", _name);
         Ui.Row(Grid, "&Location", _location);
         Ui.Full(Grid, _enabled);
-        var level = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
-        level.Controls.Add(_ownLevel);
-        level.Controls.Add(_level);
-        Ui.Full(Grid, level);
+        var levelRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
+        levelRow.Controls.Add(_ownLevel);
+        levelRow.Controls.Add(_level);
+        Ui.Full(Grid, levelRow);
         Ui.Full(Grid, _advanced);
         Ui.Full(Grid, _advancedPanel);
         Ui.Full(Grid, _test, 8);

@@ -295,10 +295,10 @@ internal sealed class PrintersTab : TabBase
         var bar = new SupplyBar { Dock = DockStyle.Fill, AccessibleName = name, AccessibleDescription = text };
         bar.SetValue(percent, level);
         t.Controls.Add(bar);
-        var num = new Label { Text = text, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(0, 4, 0, 4), MinimumSize = new Size(110, 0) };
-        if (level == Level.Bad) ThemeApplier.SetRole(num, TextRole.Error);
-        else if (level == Level.Warn) ThemeApplier.SetRole(num, TextRole.Warning);
-        t.Controls.Add(num);
+        var valueLabel = new Label { Text = text, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(0, 4, 0, 4), MinimumSize = new Size(110, 0) };
+        if (level == Level.Bad) ThemeApplier.SetRole(valueLabel, TextRole.Error);
+        else if (level == Level.Warn) ThemeApplier.SetRole(valueLabel, TextRole.Warning);
+        t.Controls.Add(valueLabel);
     }
 
     private void ScanNetwork()
