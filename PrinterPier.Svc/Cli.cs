@@ -148,7 +148,8 @@ public static class Cli
         if (status.LastReportMonth is not null)
             o.WriteLine("Last report: " + status.LastReportMonth + " in " + status.LastReportFolder);
         o.WriteLine("Report mail: " + status.ReportMailMode);
-        // Only the three most recent months of the report mail history are shown (the list is newest first).
+        // Only the three most recent months of the report mail history are shown (the list is
+        // newest first).
         foreach (var month in status.ReportMailMonths.Take(3))
             o.WriteLine($"  {month.MonthName}: {month.Status}. {month.Reason}");
         o.WriteLine("Scan: " + (status.Discovery.Running ? $"running {status.Discovery.Done}/{status.Discovery.Total}" : status.Discovery.Message ?? "none yet"));

@@ -4,8 +4,8 @@ using SOLMEVIO.Tools.WinFormsKit;
 namespace PrinterPier.UI;
 
 /// <summary>
-/// The Events panel of the Notifications tab: the catalog grouped by category, with a severity pill, a description
-/// and a button that sends a sample of each event.
+/// The Events panel of the Notifications tab: the catalog grouped by category, with a severity
+/// pill, a description and a button that sends a sample of each event.
 /// </summary>
 internal sealed class EventsPanel : UserControl
 {

@@ -17,9 +17,9 @@ namespace PrinterPier.Core.ReportMail;
 /// Two ways to send, chosen by ReportMail.Mode in the settings: the user's own SMTP server
 /// (IReportMailSender), or SOLMEVIO mailing it for him (IHostedReportMail).
 ///
-/// A report that fails is not lost. It is kept in the month's mail.json under Reports as one queue entry per month and
-/// tried again: by the background pass, and at once when the user presses Send again. The grid shows
-/// the reason in plain words, never a raw exception.
+/// A report that fails is not lost. It is kept in the month's mail.json under Reports as one queue
+/// entry per month and tried again: by the background pass, and at once when the user presses Send
+/// again. The grid shows the reason in plain words, never a raw exception.
 /// </summary>
 public sealed class ReportMailer
 {
